@@ -95,7 +95,7 @@ namespace LanTalk.Client
                 ListViewItem[] items = new ListViewItem[names.Length];
 
                 //Regular expression that parse end username from log file name
-                Regex regEx = new Regex(@"^([\S\s]*\\)([\w\s]*).(\d{2,2}-\d{2,2}-\d{4,4}).(xml)$");
+                Regex regEx = new Regex(@"^([\S\s]*" + Regex.Escape(Path.DirectorySeparatorChar.ToString()) + @")([\w\s]*).(\d{2,2}-\d{2,2}-\d{4,4}).(xml)$");
 
                 for (int i = 0; i < names.Length; i++)
                 {

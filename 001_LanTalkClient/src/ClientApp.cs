@@ -1,16 +1,12 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using LanTalk.Core.Networking;
 using System.Net.Sockets;
 
 using Netis.Core.Services;
-using Netis.Core.Tracing;
 using Netis.Core.Settings;
 using Netis.Core.Forms;
 using Netis.Core.Helpers;
-using Netis.Core.Networking;
-using Netis.Core.Globalization;
 using System.Resources;
 using Netis.Core.Singleton;
 using System.IO;
@@ -30,7 +26,7 @@ namespace LanTalk.Client
                 ServiceManager.Instance.AddService(SettingService.Instance);
                 ServiceManager.Instance.AddService(KeyboardService.Instance);
 
-                SettingService.Instance.SettingsFile = UserDataPath + "\\Settings.xml";
+                SettingService.Instance.SettingsFile = Path.Combine(UserDataPath, "Settings.xml");
 
                 ServiceManager.Instance.InitializeServices();
 

@@ -6,8 +6,6 @@ using System.Windows.Forms;
 using Netis.Core.Forms;
 using Netis.Core.Validators;
 using Netis.Core.Helpers;
-using Netis.Core.Networking;
-using Netis.Core.Exception;
 using Netis.Core.Settings;
 
 namespace LanTalk.Client

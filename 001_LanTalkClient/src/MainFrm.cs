@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
+using System.IO;
 using Luo = WeifenLuo.WinFormsUI.Docking;
 using LanTalk.Core;
 using Netis.Core.Settings;
@@ -12,7 +13,6 @@ using Netis.Core.Helpers;
 using Netis.Core.Win32;
 using Netis.Core.Forms;
 using Netis.Core.Services;
-using Netis.Core.Diagnostics;
 using FormUtils;
 
 namespace LanTalk.Client
@@ -108,11 +108,12 @@ namespace LanTalk.Client
 		{
 			get {
 				// Null or empty user goes to a shared "Unknown session" folder. For user "bob" the
-				// path is UserDataPath + "\bob\", always ending with a backslash.
+				// path is UserDataPath + "/bob/", always ending with the directory separator.
+				string sep = Path.DirectorySeparatorChar.ToString ();
 				if (Client.User == null || Client.User == string.Empty) {
-					return ClientApp.UserDataPath + @"\Unknown session\";
+					return ClientApp.UserDataPath + sep + "Unknown session" + sep;
 				} else {
-					return ClientApp.UserDataPath + @"\" + Client.User + @"\";
+					return ClientApp.UserDataPath + sep + Client.User + sep;
 				}
 			}
 		}
@@ -147,15 +148,15 @@ namespace LanTalk.Client
 			// shown.
 			bool connect = settings.GetSetting (
 				StrEnum.GetValue (ApplicationSettings.AutoConnect), false,
-				StrEnum.GetValue (AppSettings.Main));
+				StrEnum.GetValue (AppSettings.ApplicationSettings));
 			
 			if (connect) {
 				string user = settings.GetSetting (
 					StrEnum.GetValue (ApplicationSettings.UserName), "",
-					StrEnum.GetValue (AppSettings.Main));
+					StrEnum.GetValue (AppSettings.ApplicationSettings));
 				string pwd = settings.GetSetting (
 					StrEnum.GetValue (ApplicationSettings.UserPwd), "",
-					StrEnum.GetValue (AppSettings.Main));
+					StrEnum.GetValue (AppSettings.ApplicationSettings));
 				
 				// Stored name and password default to "" and are passed on unchecked.
 				ConnectClient (user, pwd);
@@ -545,7 +546,7 @@ namespace LanTalk.Client
 		private void OnCommandReceived (object sender, ChatEventArgs ea)
 		{
 			if (InvokeRequired) {
-				ClientEventHandler d = new ClientEventHandler (CommandReceivedDelegate);
+				ChatEventHandler d = new ChatEventHandler (CommandReceivedDelegate);
 				BeginInvoke (d, new object[] { sender, ea });
 			} else {
 				CommandReceivedDelegate (sender, ea);
@@ -1050,6 +1051,7 @@ namespace LanTalk.Client
 			this.dockMain.RightToLeftLayout = true;
 			this.dockMain.Size = new System.Drawing.Size (465, 446);
 			this.dockMain.TabIndex = 0;
+			this.dockMain.Theme = new DockTheme ();
 			this.dockMain.ContentRemoved += new System.EventHandler<Luo.DockContentEventArgs> (this.dockMain_ContentRemoved);
 			// 
 			// lvwClients

@@ -335,7 +335,7 @@ namespace LanTalk.ServerGui {
             ChatSocket cs = client.ChatSocket;
             // Only forwarded and direct-tell responses are logged; other commands raise Message
             // but are ignored here, as is metadata that is not a ResponsePacket.
-            if(cs.Command == ChatCommand.CmdResponseForward || cs.Command == ChatCommand.CmdResponseTell) {
+            if(cs.Command == ChatCommand.Message || cs.Command == ChatCommand.PrivateMessage) {
                 ResponsePacket rp = cs.Metadata as ResponsePacket;
                 if(rp != null) {
                     tabMessages.LogMessage(ea.EventTime, 
@@ -378,8 +378,8 @@ namespace LanTalk.ServerGui {
                 GC.WaitForPendingFinalizers();
             } else {
                 // Any resize other than minimizing refits the message log's columns to the new
-                // width.
-                tabMessages.ResizeColumns();
+                // width. Mono scales the form inside InitializeComponent, before the tab exists.
+                tabMessages?.ResizeColumns();
             }
         }
         #endregion

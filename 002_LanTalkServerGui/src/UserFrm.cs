@@ -76,7 +76,7 @@ namespace LanTalk.ServerGui
             validator = new FieldValidator();
             // Name must be alphanumeric and the password non-empty; butOk is enabled only while
             // both pass.
-            validator.ValidatorCollection.Add(this.txtName.Name, true, true, ValidatorDisplay.MessageBox, this.txtName, "User name", ValidatorExpectedField.AlphaNumeric, "Alphanumeric");
+            validator.ValidatorCollection.Add(this.txtName.Name, true, true, ValidatorDisplay.MessageBox, this.txtName, "User name", ValidatorExpectedField.Alphanumeric, "Alphanumeric");
             validator.ValidatorCollection.Add(this.txtPwd.Name, true, false, ValidatorDisplay.MessageBox, this.txtPwd, "Password", ValidatorExpectedField.NotEmpty, "NotEmpty");
 
             // Add the controls to be enabled/disabled on valid/invalid.
@@ -100,7 +100,7 @@ namespace LanTalk.ServerGui
                 userData.Registered = DateTime.Now;
             }
 
-            userData.Pwd = txtPwd.Text;
+            userData.Pwd = smc.Encrypt(txtPwd.Text);
             userManager.Users[txtName.Text] = userData;
 
 			// butOk's DialogResult is OK, so ShowDialog returns OK after this.

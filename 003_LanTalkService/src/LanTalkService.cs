@@ -6,8 +6,8 @@ using System.IO;
 
 using ServiceProcess;
 
-using Lorvovo.Core.Services;
-using Lorvovo.Core.Helpers;
+using Netis.Core.Services;
+using Netis.Core.Helpers;
 
 using LanTalk.Core;
 using LanTalk.Server;
@@ -34,7 +34,7 @@ namespace LanTalk.Service
 
         private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
         {
-            Lorvovo.Core.Services.LogService.Instance.Error(e.Exception.Message);
+            Netis.Core.Services.LogService.Instance.Error(e.Exception.Message);
         }
 
         protected override bool Initialize(String[] args) 
@@ -205,10 +205,10 @@ namespace LanTalk.Service
         {
             ClientManager manager = ea.ClientManager;
             ChatSocket chatSocket = manager.ChatSocket;
-            // Only private messages and private responses are logged; other commands pass through
+            // Only public and private messages are logged; other commands pass through
             // silently.
-            if (chatSocket.Command == ChatCommand.SS_PrivateMessage ||
-                chatSocket.Command == ChatCommand.SS_PrivateResponse)
+            if (chatSocket.Command == ChatCommand.Message ||
+                chatSocket.Command == ChatCommand.PrivateMessage)
             {
                 // Metadata is cast with as, so a packet of another type is skipped instead of
                 // throwing.

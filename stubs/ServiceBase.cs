@@ -1,0 +1,46 @@
+// Stand-in for the outside ServiceProcess library, the Windows service host: no service control
+// manager exists on this machine, so RunService runs the service in the console. "-install" and
+// "-uninstall" call Install / Uninstall and return; otherwise Initialize, Start, run until Ctrl+C
+// (or until Application.Exit is called), then Stop.
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace ServiceProcess
+{
+    public abstract class ServiceBase
+    {
+        private static readonly ManualResetEvent stopRequested = new ManualResetEvent(false);
+
+        public static void RunService(string[] args, Type type)
+        {
+            ServiceBase service = (ServiceBase)Activator.CreateInstance(type);
+            if (args.Contains("-install"))
+            {
+                service.Install();
+                return;
+            }
+            if (args.Contains("-uninstall"))
+            {
+                service.Uninstall();
+                return;
+            }
+            if (!service.Initialize(args))
+                return;
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopRequested.Set(); };
+            Application.ApplicationExit += (s, e) => stopRequested.Set();
+            service.Start();
+            stopRequested.WaitOne();
+            service.Stop();
+        }
+
+        protected abstract bool Initialize(string[] args);
+        protected abstract void Start();
+        protected abstract void Stop();
+        protected abstract void Interrogate();
+        protected abstract void Shutdown();
+        protected abstract bool Install();
+        protected abstract bool Uninstall();
+    }
+}

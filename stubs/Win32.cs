@@ -1,0 +1,47 @@
+// Stand-in for the outside Netis.Core library (namespace Netis.Core.Win32). user32.dll and shell32.dll
+// are not on this machine: ShowWindow does the same on the form found by its handle, and GetAppIcon
+// gives the icon of the program's main form.
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Netis.Core.Win32
+{
+    public static class User32
+    {
+        /// <summary>0 hides, 1 and 5 show (1 also restores a minimized window), 2 minimizes.</summary>
+        public static bool ShowWindow(IntPtr hWnd, int nCmdShow)
+        {
+            Form form = Control.FromHandle(hWnd) as Form;
+            if (form == null)
+                return false;
+            switch (nCmdShow)
+            {
+                case 0:
+                    form.Hide();
+                    break;
+                case 1:
+                    form.Show();
+                    if (form.WindowState == FormWindowState.Minimized)
+                        form.WindowState = FormWindowState.Normal;
+                    break;
+                case 2:
+                    form.Show();
+                    form.WindowState = FormWindowState.Minimized;
+                    break;
+                default:
+                    form.Show();
+                    break;
+            }
+            return true;
+        }
+    }
+
+    public static class ShellApi
+    {
+        public static Icon GetAppIcon()
+        {
+            return Application.OpenForms.Count > 0 ? Application.OpenForms[0].Icon : null;
+        }
+    }
+}
