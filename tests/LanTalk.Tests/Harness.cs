@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using LanTalk.Client;
+using LanTalk.Core;
+using LanTalk.Server;
+using Netis.Core.Crypto;
+using Netis.Core.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LanTalk.Tests
+{
+    [CollectionDefinition("Programs")]
+    public class ProgramsCollection : ICollectionFixture<Programs>
+    {
+    }
+
+    /// <summary>
+    /// Starts the server window (ServerApp.Main) and the client (ClientApp.Main) once, each on a UI
+    /// thread of its own, sharing one data folder: the client's user data folder, also the current
+    /// directory, so both programs read the same Settings.xml and the server's Users.xml.
+    /// </summary>
+    public class Programs
+    {
+        public static readonly string Dir;
+        public const string BobPwd = "secret";
+
+        static Programs()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "lantalk-tests-" + Guid.NewGuid().ToString("N")));
+            Dir = (string)Type.GetType("LanTalk.Client.ClientApp, LanTalk.Client").GetProperty("UserDataPath").GetValue(null);
+            Directory.CreateDirectory(Dir);
+            Environment.CurrentDirectory = Dir;
+        }
+
+        public Programs()
+        {
+            File.WriteAllText("Settings.xml", "<Settings><Section name=\"Default\"><Setting key=\"AutoConnect\" value=\"True\" />"
+                + "<Setting key=\"ServerIp\" value=\"127.0.0.1\" /><Setting key=\"ServerPort\" value=\"0\" /></Section></Settings>");
+            UserManager.Instance.Users.Clear();
+            AddUser("bob", BobPwd);
+            AddUser("alice", "pwd");
+            AddUser("carol", "pwd");
+            UserManager.Instance.Save();
+
+            Start("LanTalk.ServerGui.ServerApp, LanTalk.ServerGui");
+            Wait.For(() => ChatServer.Instance.Status == ServerStatus.Online);
+            SettingService.Instance.SetSetting("ServerIp", "127.0.0.1", "Main");
+            SettingService.Instance.SetSetting("ServerPort", ChatServer.Instance.Port, "Main");
+            SettingService.Instance.SaveSettingsToFile();
+
+            Start("LanTalk.Client.ClientApp, LanTalk.Client");
+            FieldInfo instance = typeof(MainFrm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+            Wait.For(() => instance.GetValue(null) != null && MainFrm.Instance.IsHandleCreated && Ui.Run(MainFrm.Instance, () => MainFrm.Instance.Visible));
+        }
+
+        public static void AddUser(string name, string pwd)
+        {
+            UserManager.Instance.Users[name] = new UserData { Pwd = new Smc().Encrypt(pwd), LastSeen = DateTime.Now, Registered = DateTime.Now };
+        }
+
+        public static Form ServerWindow
+        {
+            get { return (Form)Type.GetType("LanTalk.ServerGui.MainFrm, LanTalk.ServerGui").GetProperty("Instance").GetValue(null); }
+        }
+
+        private static void Start(string type)
+        {
+            MethodInfo main = Type.GetType(type, true).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    main.Invoke(null, null);
+                }
+                catch (Exception e)
+                {
+                    File.AppendAllText(Path.Combine(Dir, "errors.txt"), e.ToString());
+                }
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+    }
+
+    public static class Wait
+    {
+        public static void For(Func<bool> condition, int milliseconds = 10000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("Condition not met in time: " + new System.Diagnostics.StackTrace(1, false));
+                Thread.Sleep(50);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs code on a control's UI thread and reaches the forms' private members.
+    /// </summary>
+    public static class Ui
+    {
+        public static T Run<T>(Control control, Func<T> func)
+        {
+            return (T)control.Invoke(func);
+        }
+
+        public static void Run(Control control, Action action)
+        {
+            control.Invoke(action);
+        }
+
+        public static T Get<T>(object target, string field)
+        {
+            return (T)target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+        }
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+        }
+
+        public static void Click(object target, string method)
+        {
+            Call(target, method, target, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>
+    /// Another chat user: a raw connection to the server that records what it receives.
+    /// </summary>
+    public sealed class Peer : IDisposable
+    {
+        private readonly TcpClient tcp;
+        private readonly NetworkStream stream;
+        public readonly BlockingCollection<ChatSocket> Received = new BlockingCollection<ChatSocket>();
+
+        public Peer(string user, string pwd)
+        {
+            tcp = new TcpClient("127.0.0.1", ChatServer.Instance.Port);
+            stream = tcp.GetStream();
+            Send(ChatCommand.Authenticate, user, null, pwd);
+            new Thread(() =>
+            {
+                try
+                {
+                    ChatSocket cs;
+                    while ((cs = ChatSocket.Read(stream)) != null)
+                        Received.Add(cs);
+                }
+                catch (Exception)
+                {
+                }
+                Received.CompleteAdding();
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Send(ChatCommand command, string from, string to, string text)
+        {
+            ResponsePacket p = new ResponsePacket { From = from, To = to, Response = text };
+            new ChatSocket(command, p.GetType().AssemblyQualifiedName, p).Write(stream);
+        }
+
+        /// <summary>The first received command that matches, skipping the others.</summary>
+        public ResponsePacket Expect(ChatCommand command, string text = null)
+        {
+            ChatSocket cs;
+            while (Received.TryTake(out cs, 10000))
+                if (cs.Command == command && (text == null || cs.Metadata.Response == text))
+                    return (ResponsePacket)cs.Metadata;
+            throw new TimeoutException("No " + command + " " + text);
+        }
+
+        public bool Closed
+        {
+            get { return Received.IsAddingCompleted; }
+        }
+
+        public void Dispose()
+        {
+            tcp.Close();
+        }
+    }
+}
