@@ -9,7 +9,7 @@ namespace Netis.Core.Win32
 {
     public static class User32
     {
-        /// <summary>0 hides, 1 and 5 show (1 also restores a minimized window), 2 minimizes.</summary>
+        /// <summary>0 hides, 2 minimizes, 1 and 5 show the window, restored if it was minimized.</summary>
         public static bool ShowWindow(IntPtr hWnd, int nCmdShow)
         {
             Form form = Control.FromHandle(hWnd) as Form;
@@ -18,12 +18,10 @@ namespace Netis.Core.Win32
             switch (nCmdShow)
             {
                 case 0:
-                    form.Hide();
-                    break;
-                case 1:
-                    form.Show();
+                    // A hidden window that is still minimized comes back minimized under Mono.
                     if (form.WindowState == FormWindowState.Minimized)
                         form.WindowState = FormWindowState.Normal;
+                    form.Hide();
                     break;
                 case 2:
                     form.Show();
@@ -31,6 +29,8 @@ namespace Netis.Core.Win32
                     break;
                 default:
                     form.Show();
+                    if (form.WindowState == FormWindowState.Minimized)
+                        form.WindowState = FormWindowState.Normal;
                     break;
             }
             return true;

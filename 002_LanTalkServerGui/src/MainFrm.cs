@@ -86,6 +86,7 @@ namespace LanTalk.ServerGui {
         TabPageMessages tabMessages;
         TabPageClients tabClients;
         PersistFormState persistFormState;
+        bool exiting;
         #endregion
         #region event handlers
         private void MainFrm_FormClosing(object sender, FormClosingEventArgs e) {
@@ -98,9 +99,14 @@ namespace LanTalk.ServerGui {
 
         /// <summary>
         /// Closing the form and choosing Exit both end here; the server is stopped before
-        /// Application.Exit so its listeners do not outlive the window.
+        /// Application.Exit so its listeners do not outlive the window. Application.Exit raises
+        /// FormClosing again under Mono, which must not exit a second time.
         /// </summary>
         private void HandleAppExit() {
+            if(exiting) {
+                return;
+            }
+            exiting = true;
             if(server != null) {
                 server.Stop();
             }

@@ -92,13 +92,14 @@ namespace LanTalk.Tests
 
     public static class Wait
     {
-        public static void For(Func<bool> condition, int milliseconds = 10000)
+        public static void For(Func<bool> condition, int milliseconds = 10000,
+            [System.Runtime.CompilerServices.CallerFilePath] string file = "", [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
             DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
             while (!condition())
             {
                 if (DateTime.Now > end)
-                    throw new TimeoutException("Condition not met in time: " + new System.Diagnostics.StackTrace(1, false));
+                    throw new TimeoutException("Condition not met in time at " + Path.GetFileName(file) + ":" + line);
                 Thread.Sleep(50);
             }
         }
@@ -188,6 +189,56 @@ namespace LanTalk.Tests
         public void Dispose()
         {
             tcp.Close();
+        }
+    }
+}
+
+namespace LanTalk.Tests
+{
+    public class ByName : Xunit.Sdk.ITestCaseOrderer
+    {
+        public System.Collections.Generic.IEnumerable<T> OrderTestCases<T>(System.Collections.Generic.IEnumerable<T> testCases)
+            where T : Xunit.Abstractions.ITestCase
+        {
+            return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+        }
+    }
+
+    public static class Dialogs
+    {
+        /// <summary>Waits for an open form whose type has that name, opened on the UI thread of ui.</summary>
+        public static void Gone(Control ui, string typeName)
+        {
+            Wait.For(() => Ui.Run(ui, () => !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == typeName)));
+        }
+
+        public static Form Find(Control ui, string typeName)
+        {
+            Form form = null;
+            Wait.For(() => (form = Ui.Run(ui, () => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == typeName))) != null);
+            return form;
+        }
+
+        /// <summary>Answers a message box with its button of that text; returns the box's text.</summary>
+        public static string Answer(Control ui, string button)
+        {
+            Form box = Find(ui, "MessageBoxForm");
+            return Ui.Run(ui, () =>
+            {
+                string text = Ui.Get<string>(box, "msgbox_text");
+                box.DialogResult = button == "OK" ? DialogResult.OK : DialogResult.Cancel;
+                return text;
+            });
+        }
+
+        public static System.Collections.Generic.IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c))
+                    yield return d;
+            }
         }
     }
 }

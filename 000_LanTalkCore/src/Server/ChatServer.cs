@@ -144,7 +144,7 @@ namespace LanTalk.Server
                         continue;
                     }
                     Handle(client, chatSocket.Command, packet);
-                    Message?.Invoke(this, new ClientEventArgs(client, null));
+                    Message?.Invoke(this, new ClientEventArgs(client.Copy(), null));
                 }
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException

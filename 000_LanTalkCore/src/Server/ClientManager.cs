@@ -60,6 +60,14 @@ namespace LanTalk.Server
         public ChatSocket ChatSocket { get; internal set; }
         internal bool Authenticated { get; set; }
 
+        /// <summary>
+        /// A copy that keeps the current ChatSocket for handlers that read it later.
+        /// </summary>
+        internal ClientManager Copy()
+        {
+            return (ClientManager)MemberwiseClone();
+        }
+
         internal ChatSocket Receive()
         {
             return ChatSocket.Read(stream);

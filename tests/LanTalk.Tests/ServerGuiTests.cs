@@ -1,0 +1,239 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using LanTalk.Core;
+using LanTalk.Server;
+using Netis.Core.Crypto;
+using Netis.Core.Services;
+using Xunit;
+
+namespace LanTalk.Tests
+{
+    public partial class ProgramTests
+    {
+        private static Form Server
+        {
+            get { return Programs.ServerWindow; }
+        }
+
+        private static ToolStripMenuItem Menu(string name)
+        {
+            return Ui.Get<ToolStripMenuItem>(Server, name);
+        }
+
+        private static string[] ServerLog()
+        {
+            return Ui.Run(Server, () => Ui.Get<ListView>(Ui.Get<object>(Server, "tabMessages"), "lvwServer").Items.Cast<ListViewItem>()
+                .Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text))).ToArray());
+        }
+
+        private static void StopServer()
+        {
+            Ui.Click(Server, "mnuStopServer_Click");
+            Assert.Equal(ServerStatus.Offline, ChatServer.Instance.Status);
+        }
+
+        /// <summary>Starts the server from its menu, and points the client at its new port.</summary>
+        private static void StartServer()
+        {
+            Ui.Click(Server, "mnuStartServer_Click");
+            Wait.For(() => ChatServer.Instance.Status == ServerStatus.Online);
+            SettingService.Instance.SetSetting("ServerPort", ChatServer.Instance.Port, "Main");
+        }
+
+        [Fact]
+        public void S01_WindowHasItsTabsAndAutoStartsTheServer()
+        {
+            TabControl tabs = Ui.Get<TabControl>(Server, "tabMain");
+            Assert.Equal(new[] { "Messages", "Clients" }, Ui.Run(Server, () => tabs.TabPages.Cast<TabPage>().Select(t => t.Text).ToArray()));
+            Assert.Equal(ServerStatus.Online, ChatServer.Instance.Status);
+            Assert.Contains("Server | All | Server started on 127.0.0.1:" + ChatServer.Instance.Port, ServerLog());
+        }
+
+        [Fact]
+        public void S02_StopThenStartServerFromTheMenu()
+        {
+            using (Peer alice = new Peer("alice", "pwd"))
+            {
+                alice.Expect(ChatCommand.Authenticate);
+                StopServer();
+                alice.Expect(ChatCommand.ServerDisconnect);
+            }
+            Assert.Equal("Server stopped.", ServerLog().Last().Split('|').Last().Trim());
+            Assert.True(UserManager.Instance.Users["alice"].LastSeen > DateTime.Now.AddMinutes(-1));
+            Assert.Contains("alice", File.ReadAllText(UserManager.Instance.UsersFile));
+            Assert.True(Ui.Run(Server, () => Menu("mnuStartServer").Enabled && !Menu("mnuStopServer").Enabled));
+
+            StartServer();
+            Assert.Contains("Server | All | Server started on 127.0.0.1:" + ChatServer.Instance.Port, ServerLog());
+            Assert.True(Ui.Run(Server, () => !Menu("mnuStartServer").Enabled && Menu("mnuStopServer").Enabled));
+        }
+
+        [Fact]
+        public void S03_PortInUseFailsCleanly()
+        {
+            StopServer();
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            SettingService.Instance.SetSetting(ChatServer.PortSetting, ((IPEndPoint)taken.LocalEndpoint).Port, "Default");
+            try
+            {
+                Server.BeginInvoke(new Action(() => Ui.Click(Server, "mnuStartServer_Click")));
+                Assert.Contains("Server start failed", Dialogs.Answer(Server, "OK"));
+                Wait.For(() => Ui.Run(Server, () => Menu("mnuStartServer").Enabled));
+                Assert.Equal(ServerStatus.Offline, ChatServer.Instance.Status);
+            }
+            finally
+            {
+                taken.Stop();
+                SettingService.Instance.SetSetting(ChatServer.PortSetting, 0, "Default");
+                StartServer();
+            }
+        }
+
+        [Fact]
+        public void S04_MessagesLogShowsWhatClientsDo()
+        {
+            using (Peer unknown = new Peer("nobody", "pwd"))
+            {
+                Assert.Equal("Unknown user.", unknown.Expect(ChatCommand.Error).Response);
+                Wait.For(() => unknown.Closed);
+            }
+            using (Peer wrong = new Peer("alice", "bad"))
+                Assert.Equal("Wrong password.", wrong.Expect(ChatCommand.Error).Response);
+            using (Peer alice = new Peer("alice", "pwd"))
+            {
+                alice.Expect(ChatCommand.Authenticate);
+                alice.Send(ChatCommand.Message, "alice", "All", "public words");
+                alice.Expect(ChatCommand.Message);
+                alice.Send(ChatCommand.PrivateMessage, "alice", "alice", "private words");
+                alice.Expect(ChatCommand.PrivateMessage);
+                alice.Send(ChatCommand.ChangePassword, "alice", "Server", "pwd");
+                Wait.For(() => ServerLog().Any(l => l.Contains("requested password change for alice")));
+            }
+            Wait.For(() => ServerLog().Contains("alice | Server | Disconnecting from server."));
+            string[] log = ServerLog();
+            Assert.Contains(log, l => l.Contains("failed to authenticate as nobody. Disconnected."));
+            Assert.Contains(log, l => l.Contains("failed to authenticate as alice. Disconnected."));
+            Assert.Contains(log, l => l.StartsWith("Server | All | Client alice from 127.0.0.1:") && l.Contains(" authenticated. Last login on "));
+            Assert.Contains("alice | All | public words", log);
+            Assert.Contains("alice | alice | private words", log);
+            string file = File.ReadAllText(LogService.Instance.LogFile);
+            Assert.Contains("alice->All: public words", file);
+            Assert.Contains("Server->All: Client from 127.0.0.1", file);
+        }
+
+        [Fact]
+        public void S05_ClientsTabShowsTheSelectedClient()
+        {
+            object page = Ui.Get<object>(Server, "tabClients");
+            ListView clients = Ui.Get<ListView>(page, "lvwClients");
+            Ui.Run(Server, () => Ui.Get<TabControl>(Server, "tabMain").SelectedIndex = 1);
+            using (Peer alice = new Peer("alice", "pwd"))
+            {
+                alice.Expect(ChatCommand.Authenticate);
+                Wait.For(() => Ui.Run(Server, () => clients.Items.Count) == 1);
+                Ui.Run(Server, () => clients.Items[0].Selected = true);
+                Wait.For(() => Ui.Run(Server, () => Ui.Get<RichTextBox>(page, "rtbClient").Text) != "");
+                string info = Ui.Run(Server, () => Ui.Get<RichTextBox>(page, "rtbClient").Text);
+                Assert.Contains("User name: alice", info);
+                Assert.Contains("Last login from: ", info);
+            }
+            Wait.For(() => Ui.Run(Server, () => clients.Items.Count) == 0);
+        }
+
+        [Fact]
+        public void S06_ManageUsersAddsModifiesAndDeletes()
+        {
+            Server.BeginInvoke(new Action(() => Ui.Click(Server, "mnuUsers_Click")));
+            Form users = Dialogs.Find(Server, "UsersFrm");
+            Wait.For(() => Ui.Run(Server, () => Ui.Get<ListView>(users, "lvwUsers").Items.Count) > 0);
+
+            Server.BeginInvoke(new Action(() => Ui.Click(users, "butAdd_Click")));
+            Form user = Dialogs.Find(Server, "UserFrm");
+            Button ok = Ui.Get<Button>(user, "butOk");
+            Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtName").Text = "dave!");
+            Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtPwd").Text = "davepwd");
+            Assert.False(Ui.Run(Server, () => ok.Enabled));
+            Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtName").Text = "dave");
+            Assert.True(Ui.Run(Server, () => ok.Enabled));
+            Ui.Run(Server, () => ok.PerformClick());
+            Dialogs.Gone(Server, "UserFrm");
+            Wait.For(() => File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"dave\""));
+            Assert.Equal("davepwd", new Smc().Decrypt(UserManager.Instance.Users["dave"].Pwd));
+            using (Peer dave = new Peer("dave", "davepwd"))
+                dave.Expect(ChatCommand.Authenticate);
+
+            ListView list = Ui.Get<ListView>(users, "lvwUsers");
+            Ui.Run(Server, () => list.Items.Cast<ListViewItem>().First(i => i.Text == "dave").Selected = true);
+            Server.BeginInvoke(new Action(() => Ui.Click(users, "butModify_Click")));
+            user = Dialogs.Find(Server, "UserFrm");
+            Assert.Equal("davepwd", Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtPwd").Text));
+            Ui.Run(Server, () => user.Close());
+            Dialogs.Gone(Server, "UserFrm");
+            Ui.Run(Server, () => list.Items.Cast<ListViewItem>().First(i => i.Text == "dave").Selected = true);
+            Server.BeginInvoke(new Action(() => Ui.Click(users, "butDelete_Click")));
+            Dialogs.Answer(Server, "OK");
+            Wait.For(() => !File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"dave\""));
+            Ui.Run(Server, () => users.Close());
+            using (Peer dave = new Peer("dave", "davepwd"))
+                Assert.Equal("Unknown user.", dave.Expect(ChatCommand.Error).Response);
+        }
+
+        [Fact]
+        public void S07_MinimizeToTrayHidesBehindTheTrayIcon()
+        {
+            Ui.Run(Server, () => Menu("mnuMinToTray").PerformClick());
+            Assert.True(SettingService.Instance.GetSetting("MinimizeToTray", false, "Default"));
+            Ui.Run(Server, () => Server.WindowState = FormWindowState.Minimized);
+            Wait.For(() => !Ui.Run(Server, () => Server.Visible));
+            NotifyIcon tray = Ui.Get<NotifyIcon>(Server, "trayIcon");
+            Assert.Contains("Server online since", tray.BalloonTipText);
+            Ui.Run(Server, () => Ui.Call(Server, "trayIcon_MouseClick", tray, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+            Wait.For(() => Ui.Run(Server, () => Server.Visible));
+            Ui.Run(Server, () => Server.WindowState = FormWindowState.Normal);
+        }
+
+        [Fact]
+        public void S08_AboutOpensTheAboutBox()
+        {
+            Server.BeginInvoke(new Action(() => Ui.Click(Server, "mnuAbout_Click")));
+            Form about = Dialogs.Find(Server, "AboutFrm");
+            Assert.Contains(Ui.Run(Server, () => Dialogs.All(about).Select(c => c.Text).ToArray()), t => t.StartsWith("Version "));
+            Ui.Run(Server, () => about.Close());
+        }
+
+        /// <summary>The X window ids of the windows titled "Chat server", as the window manager lists them.</summary>
+        private static string[] ServerWindows()
+        {
+            Process list = Process.Start(new ProcessStartInfo("wmctrl", "-l") { UseShellExecute = false, RedirectStandardOutput = true });
+            return list.StandardOutput.ReadToEnd().Split('\n').Where(l => l.EndsWith(" Chat server")).Select(l => l.Split(' ')[0]).ToArray();
+        }
+
+        [Fact]
+        public void S09_ClosingTheWindowStopsTheServerAndEnds()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lantalk-server-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Settings.xml"), "<Settings><Section name=\"Default\"><Setting key=\"AutoConnect\" value=\"True\" />"
+                + "<Setting key=\"ServerIp\" value=\"127.0.0.1\" /><Setting key=\"ServerPort\" value=\"0\" /></Section></Settings>");
+            string[] before = ServerWindows();
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Server.GetType().Assembly.Location + "\"") { UseShellExecute = false, WorkingDirectory = dir };
+            info.EnvironmentVariables["TMPDIR"] = dir;
+            using (Process server = Process.Start(info))
+            {
+                string log = Path.Combine(dir, "LanTalk.log");
+                Wait.For(() => File.Exists(log) && File.ReadAllText(log).Contains("Server started on"), 20000);
+                Wait.For(() => ServerWindows().Except(before).Any());
+                string window = ServerWindows().Except(before).Single();
+                Process.Start("wmctrl", "-ic " + window).WaitForExit();
+                Assert.True(server.WaitForExit(20000));
+                Assert.Contains("Server stopped.", File.ReadAllText(log));
+            }
+        }
+    }
+}
