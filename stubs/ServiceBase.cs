@@ -1,18 +1,16 @@
 // Stand-in for the outside ServiceProcess library, the Windows service host: no service control
 // manager exists on this machine, so RunService runs the service in the console. "-install" and
 // "-uninstall" call Install / Uninstall and return; otherwise Initialize, Start, run until Ctrl+C
-// (or until Application.Exit is called), then Stop.
+// (SIGINT) or SIGTERM, then Stop.
 using System;
 using System.Linq;
-using System.Threading;
-using System.Windows.Forms;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace ServiceProcess
 {
     public abstract class ServiceBase
     {
-        private static readonly ManualResetEvent stopRequested = new ManualResetEvent(false);
-
         public static void RunService(string[] args, Type type)
         {
             ServiceBase service = (ServiceBase)Activator.CreateInstance(type);
@@ -28,10 +26,9 @@ namespace ServiceProcess
             }
             if (!service.Initialize(args))
                 return;
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopRequested.Set(); };
-            Application.ApplicationExit += (s, e) => stopRequested.Set();
+            UnixSignal[] stopSignals = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             service.Start();
-            stopRequested.WaitOne();
+            UnixSignal.WaitAny(stopSignals);
             service.Stop();
         }
 

@@ -145,9 +145,9 @@ namespace LanTalk.Tests
         private readonly NetworkStream stream;
         public readonly BlockingCollection<ChatSocket> Received = new BlockingCollection<ChatSocket>();
 
-        public Peer(string user, string pwd)
+        public Peer(string user, string pwd, int port = 0)
         {
-            tcp = new TcpClient("127.0.0.1", ChatServer.Instance.Port);
+            tcp = new TcpClient("127.0.0.1", port == 0 ? ChatServer.Instance.Port : port);
             stream = tcp.GetStream();
             Send(ChatCommand.Authenticate, user, null, pwd);
             new Thread(() =>
