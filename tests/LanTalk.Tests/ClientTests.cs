@@ -246,7 +246,7 @@ namespace LanTalk.Tests
                 Wait.For(() => !Users().Contains("alice"));
                 Send("still there?");
                 Wait.For(() => Shown(PublicTab).Contains("alice is not online."));
-                Assert.False(carol.Received.Any(c => c.Command == ChatCommand.PrivateMessage));
+                Assert.DoesNotContain(carol.Received, c => c.Command == ChatCommand.PrivateMessage);
             }
         }
 
@@ -338,7 +338,8 @@ namespace LanTalk.Tests
             Ui.Run(Main, () => users.Items.Cast<ListViewItem>().First(i => i.Text == "zoe").Selected = true);
             Panel messages = Ui.Get<Panel>(frm, "pnlMessages");
             Wait.For(() => Ui.Run(Main, () => Dialogs.All(messages).Any(c => c.Text.Contains("zoe -> bob: seen in history"))));
-            Ui.Run(Main, () => frm.Close());
+            Ui.Run(Main, () => Ui.Call(frm, "ProcessCmdKey", new Message(), Keys.Escape));
+            Dialogs.Gone(Main, "ActivityLogFrm");
         }
 
         [Fact]

@@ -112,12 +112,17 @@ namespace LanTalk.Tests
     {
         public static T Run<T>(Control control, Func<T> func)
         {
-            return (T)control.Invoke(func);
+            if (!control.InvokeRequired)
+                return func();
+            IAsyncResult call = control.BeginInvoke(func);
+            if (!call.AsyncWaitHandle.WaitOne(20000))
+                throw new TimeoutException("The UI thread did not answer.");
+            return (T)control.EndInvoke(call);
         }
 
         public static void Run(Control control, Action action)
         {
-            control.Invoke(action);
+            Run(control, () => { action(); return true; });
         }
 
         public static T Get<T>(object target, string field)
@@ -215,7 +220,7 @@ namespace LanTalk.Tests
         public static Form Find(Control ui, string typeName)
         {
             Form form = null;
-            Wait.For(() => (form = Ui.Run(ui, () => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == typeName))) != null);
+            Wait.For(() => (form = Ui.Run(ui, () => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == typeName && f.Visible))) != null);
             return form;
         }
 

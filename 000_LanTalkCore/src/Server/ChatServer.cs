@@ -181,13 +181,9 @@ namespace LanTalk.Server
             stored.LastIp = client.IPEndPoint.Address;
             stored.LastSeen = DateTime.Now;
             client.Send(ChatCommand.Authenticate, server, client.UserName, client.UserName);
-            List<ClientManager> online;
             lock (clients)
-            {
                 client.Authenticated = true;
-                online = clients.Where(c => c.Authenticated).ToList();
-            }
-            foreach (ClientManager other in online)
+            foreach (ClientManager other in Online())
             {
                 client.Send(ChatCommand.RequestUsers, server, client.UserName, other.UserName);
                 if (other == client)
