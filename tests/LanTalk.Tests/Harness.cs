@@ -51,14 +51,24 @@ namespace LanTalk.Tests
             UserManager.Instance.Save();
 
             Start("LanTalk.ServerGui.ServerApp, LanTalk.ServerGui");
+            Shown(Type.GetType("LanTalk.ServerGui.MainFrm, LanTalk.ServerGui"));
             Wait.For(() => ChatServer.Instance.Status == ServerStatus.Online);
             SettingService.Instance.SetSetting("ServerIp", "127.0.0.1", "Main");
             SettingService.Instance.SetSetting("ServerPort", ChatServer.Instance.Port, "Main");
             SettingService.Instance.SaveSettingsToFile();
 
             Start("LanTalk.Client.ClientApp, LanTalk.Client");
-            FieldInfo instance = typeof(MainFrm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
-            Wait.For(() => instance.GetValue(null) != null && MainFrm.Instance.IsHandleCreated && Ui.Run(MainFrm.Instance, () => MainFrm.Instance.Visible));
+            Shown(typeof(MainFrm));
+        }
+
+        /// <summary>
+        /// Waits until the program's thread has made and shown its main window. Reading Instance
+        /// before that would make a second window on the test's thread.
+        /// </summary>
+        private static void Shown(Type mainForm)
+        {
+            FieldInfo instance = mainForm.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+            Wait.For(() => instance.GetValue(null) is Form form && form.IsHandleCreated && Ui.Run(form, () => form.Visible));
         }
 
         public static void AddUser(string name, string pwd)
