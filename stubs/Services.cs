@@ -53,6 +53,12 @@ namespace Netis.Core.Services
 
         public string SettingsFile { get; set; } = "Settings.xml";
 
+        /// <summary>The folder of the settings file, where the other data files are kept too.</summary>
+        public string SettingsFolder
+        {
+            get { return Path.GetDirectoryName(Path.GetFullPath(SettingsFile)); }
+        }
+
         public void Initialize()
         {
             lock (sections)
@@ -96,8 +102,7 @@ namespace Netis.Core.Services
             lock (sections)
                 root = new XElement("Settings", sections.Select(s => new XElement("Section", new XAttribute("name", s.Key),
                     s.Value.Select(v => new XElement("Setting", new XAttribute("key", v.Key), new XAttribute("value", v.Value))))));
-            string dir = Path.GetDirectoryName(Path.GetFullPath(SettingsFile));
-            Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(SettingsFolder);
             root.Save(SettingsFile);
         }
 
@@ -121,7 +126,7 @@ namespace Netis.Core.Services
 
         public string LogFile
         {
-            get { return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(SettingService.Instance.SettingsFile)), "LanTalk.log"); }
+            get { return Path.Combine(SettingService.Instance.SettingsFolder, "LanTalk.log"); }
         }
 
         public void Initialize()

@@ -49,7 +49,7 @@ namespace LanTalk.Core
 
         public string UsersFile
         {
-            get { return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(SettingService.Instance.SettingsFile)), "Users.xml"); }
+            get { return Path.Combine(SettingService.Instance.SettingsFolder, "Users.xml"); }
         }
 
         public void Load()
