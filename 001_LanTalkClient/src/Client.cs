@@ -48,14 +48,24 @@ namespace LanTalk.Client
             new Thread(() => Run(user, pwd)) { IsBackground = true }.Start();
         }
 
+        /// <summary>
+        /// Closes the connection; Disconnected follows from the client's own thread.
+        /// </summary>
         public void Disconnect()
         {
-            TcpClient tcp = Interlocked.Exchange(ref tcpClient, null);
             IsConnected = false;
+            TcpClient tcp = tcpClient;
             if (tcp == null)
                 return;
+            // Shutdown wakes the client's thread from its read on every platform; Close alone may not.
+            try
+            {
+                tcp.Client.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            {
+            }
             tcp.Close();
-            Disconnected?.Invoke(this, new TimedEventArgs());
         }
 
         public void SendCommand(IPAddress ip, ChatCommand command, string typeInfo, BasePacket packet)
@@ -119,8 +129,10 @@ namespace LanTalk.Client
                 || e is InvalidDataException || e is TypeLoadException)
             {
             }
-            if (tcpClient == tcp)
-                Disconnect();
+            tcp.Close();
+            tcpClient = null;
+            IsConnected = false;
+            Disconnected?.Invoke(this, new TimedEventArgs());
         }
     }
 }
