@@ -60,7 +60,7 @@ namespace LanTalk.Tests
                 return;
             LoginFrm frm = OpenLogin();
             TypeLogin(frm, "bob", Programs.BobPwd);
-            Ui.Run(frm, () => Ui.Get<Button>(frm, "butLogin").PerformClick());
+            Ui.Run(frm, () => Ui.Press(Ui.Get<Button>(frm, "butLogin")));
             Wait.For(() => Ui.Run(Main, () => Main.Text) == "Chat client - connected as bob");
         }
 
@@ -75,7 +75,7 @@ namespace LanTalk.Tests
             Ui.Run(Main, () =>
             {
                 Ui.Get<RichTextBox>(Main, "txtMessage").Text = text;
-                Ui.Get<Button>(Main, "butSend").PerformClick();
+                Ui.Press(Ui.Get<Button>(Main, "butSend"));
             });
         }
 
@@ -129,7 +129,7 @@ namespace LanTalk.Tests
         [Fact]
         public void C00_StartShowsLoginWindow()
         {
-            Assert.Equal("Chat client - not connected", Ui.Run(Main, () => Main.Text));
+            Wait.For(() => Ui.Run(Main, () => Main.Text) == "Chat client - not connected");
             Wait.For(() => Ui.Run(Main, () => Main.Controls.OfType<LoginFrm>().Any(f => f.Visible)));
         }
 
@@ -162,7 +162,7 @@ namespace LanTalk.Tests
                 TypeLogin(frm, "bob", Programs.BobPwd);
                 Assert.True(Ui.Run(frm, () => ok.Enabled));
                 Ui.Run(frm, () => Ui.Get<CheckBox>(frm, "chkRememberUser").Checked = true);
-                Ui.Run(frm, () => ok.PerformClick());
+                Ui.Run(frm, () => Ui.Press(ok));
 
                 Wait.For(() => Ui.Run(Main, () => Main.Text) == "Chat client - connected as bob");
                 Wait.For(() => Users().Contains("alice") && Users().Contains("bob"));
@@ -178,7 +178,7 @@ namespace LanTalk.Tests
             LogOut();
             LoginFrm frm = OpenLogin();
             TypeLogin(frm, "bob", "wrong");
-            Ui.Run(frm, () => Ui.Get<Button>(frm, "butLogin").PerformClick());
+            Ui.Run(frm, () => Ui.Press(Ui.Get<Button>(frm, "butLogin")));
             Wait.For(() => Ui.Run(Main, () => Ui.Get<ToolStripMenuItem>(Main, "mnuFileLogin").Enabled));
             Assert.False(Main.Client.IsConnected);
             Assert.Equal("Chat client - not connected", Ui.Run(Main, () => Main.Text));
@@ -207,7 +207,7 @@ namespace LanTalk.Tests
         {
             LogOut();
             Ui.Run(Main, () => Ui.Get<RichTextBox>(Main, "txtMessage").Text = "lost");
-            Main.BeginInvoke(new Action(() => Ui.Get<Button>(Main, "butSend").PerformClick()));
+            Main.BeginInvoke(new Action(() => Ui.Press(Ui.Get<Button>(Main, "butSend"))));
             Assert.Equal("Not connected!", Dialogs.Answer(Main, "OK"));
             Wait.For(() => Ui.Run(Main, () => Ui.Get<RichTextBox>(Main, "txtMessage").Text) == "");
         }
@@ -291,11 +291,17 @@ namespace LanTalk.Tests
             string file = Path.Combine(Programs.Dir, "export.txt");
             Main.BeginInvoke(new Action(() => Ui.Click(Main, "OnFileExport_Click")));
             Form dialog = Dialogs.Find(Main, "DialogForm");
-            Ui.Run(Main, () =>
+            ComboBox name = Ui.Run(Main, () => Dialogs.All(dialog).OfType<ComboBox>().First(c => c.Text == "Public messages.txt"));
+            Button save = Ui.Run(Main, () => Dialogs.All(dialog).OfType<Button>().First(b => b.Text == "Save"));
+            // The dialog may still fill in its default name after it shows: type until the name stays.
+            int stable = 0;
+            Wait.For(() => Ui.Run(Main, () =>
             {
-                Dialogs.All(dialog).OfType<ComboBox>().First(c => c.Text == "Public messages.txt").Text = file;
-                Dialogs.All(dialog).OfType<Button>().First(b => b.Text == "Save").PerformClick();
-            });
+                stable = name.Text == file ? stable + 1 : 0;
+                name.Text = file;
+                return stable >= 3;
+            }));
+            Main.BeginInvoke(new Action(() => Ui.Press(save)));
             Wait.For(() => File.Exists(file));
             Assert.Contains("bob -> All: to export", File.ReadAllText(file));
         }
@@ -338,8 +344,7 @@ namespace LanTalk.Tests
             Ui.Run(Main, () => users.Items.Cast<ListViewItem>().First(i => i.Text == "zoe").Selected = true);
             Panel messages = Ui.Get<Panel>(frm, "pnlMessages");
             Wait.For(() => Ui.Run(Main, () => Dialogs.All(messages).Any(c => c.Text.Contains("zoe -> bob: seen in history"))));
-            Ui.Run(Main, () => Ui.Call(frm, "ProcessCmdKey", new Message(), Keys.Escape));
-            Dialogs.Gone(Main, "ActivityLogFrm");
+            Dialogs.Close(Main, frm, () => Ui.Call(frm, "ProcessCmdKey", new Message(), Keys.Escape));
         }
 
         [Fact]
@@ -351,7 +356,7 @@ namespace LanTalk.Tests
             {
                 Ui.Get<CheckBox>(frm, "chkMinimizeOnConnect").Checked = true;
                 Ui.Get<NumericUpDown>(frm, "numServerPort").Value = 4321;
-                Ui.Get<Button>(frm, "butOk").PerformClick();
+                Ui.Press(Ui.Get<Button>(frm, "butOk"));
             });
             SettingService.Instance.Initialize();
             Assert.True(SettingService.Instance.GetSetting("MinimizeOnConnect", false, "Main"));
@@ -396,6 +401,8 @@ namespace LanTalk.Tests
             LogIn();
             Send("last words");
             Wait.For(() => Shown(PublicTab).Contains("last words"));
+            // In a process of its own the client's forms are all that Application.Exit closes.
+            Ui.Run(Server, () => Server.Dispose());
             Ui.Click(Main, "OnFileExit_Click");
             Wait.For(() => !Main.Client.IsConnected);
             Assert.Contains("last words", File.ReadAllText(Main.SessionPath + "Public messages." + Today + ".xml"));

@@ -23,9 +23,10 @@ namespace LanTalk.Tests
     }
 
     /// <summary>
-    /// Starts the server window (ServerApp.Main) and the client (ClientApp.Main) once, each on a UI
-    /// thread of its own, sharing one data folder: the client's user data folder, also the current
-    /// directory, so both programs read the same Settings.xml and the server's Users.xml.
+    /// Starts the server window (ServerApp.Main) and the client (ClientApp.Main) once, on one UI
+    /// thread (Mono's Windows Forms is not steady with two), sharing one data folder: the client's
+    /// user data folder, also the current directory, so both programs read the same Settings.xml and
+    /// the server's Users.xml.
     /// </summary>
     public class Programs
     {
@@ -50,14 +51,16 @@ namespace LanTalk.Tests
             AddUser("carol", "pwd");
             UserManager.Instance.Save();
 
-            Start("LanTalk.ServerGui.ServerApp, LanTalk.ServerGui");
+            Thread ui = new Thread(() => Run("LanTalk.ServerGui.ServerApp, LanTalk.ServerGui")) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
             Shown(Type.GetType("LanTalk.ServerGui.MainFrm, LanTalk.ServerGui"));
             Wait.For(() => ChatServer.Instance.Status == ServerStatus.Online);
             SettingService.Instance.SetSetting("ServerIp", "127.0.0.1", "Main");
             SettingService.Instance.SetSetting("ServerPort", ChatServer.Instance.Port, "Main");
             SettingService.Instance.SaveSettingsToFile();
 
-            Start("LanTalk.Client.ClientApp, LanTalk.Client");
+            ServerWindow.BeginInvoke(new Action(() => Run("LanTalk.Client.ClientApp, LanTalk.Client")));
             Shown(typeof(MainFrm));
         }
 
@@ -81,22 +84,17 @@ namespace LanTalk.Tests
             get { return (Form)Type.GetType("LanTalk.ServerGui.MainFrm, LanTalk.ServerGui").GetProperty("Instance").GetValue(null); }
         }
 
-        private static void Start(string type)
+        /// <summary>Runs a program's Main; the client's message loop runs inside the server's.</summary>
+        private static void Run(string type)
         {
-            MethodInfo main = Type.GetType(type, true).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-            Thread thread = new Thread(() =>
+            try
             {
-                try
-                {
-                    main.Invoke(null, null);
-                }
-                catch (Exception e)
-                {
-                    File.AppendAllText(Path.Combine(Dir, "errors.txt"), e.ToString());
-                }
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+                Type.GetType(type, true).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            }
+            catch (Exception e)
+            {
+                File.AppendAllText(Path.Combine(Dir, "errors.txt"), e.ToString());
+            }
         }
     }
 
@@ -145,9 +143,19 @@ namespace LanTalk.Tests
             return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
         }
 
-        public static void Click(object target, string method)
+        /// <summary>
+        /// Clicks a button: PerformClick does nothing under Mono while the button cannot take the
+        /// focus, as in a dialog that has just opened.
+        /// </summary>
+        public static void Press(Button button)
         {
-            Call(target, method, target, EventArgs.Empty);
+            Call(button, "OnClick", EventArgs.Empty);
+        }
+
+        /// <summary>Runs a click handler of a form on its UI thread.</summary>
+        public static void Click(Control target, string method)
+        {
+            Run(target, () => Call(target, method, target, EventArgs.Empty));
         }
     }
 
@@ -221,12 +229,35 @@ namespace LanTalk.Tests
 
     public static class Dialogs
     {
-        /// <summary>Waits for an open form whose type has that name, opened on the UI thread of ui.</summary>
+        /// <summary>Waits until no form whose type has that name is shown; Mono keeps a closed dialog listed.</summary>
         public static void Gone(Control ui, string typeName)
         {
-            Wait.For(() => Ui.Run(ui, () => !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == typeName)));
+            try
+            {
+                Wait.For(() => Ui.Run(ui, () => !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == typeName && f.Visible)));
+            }
+            catch (TimeoutException e)
+            {
+                throw new TimeoutException(e.Message + "; shown: " + Ui.Run(ui, () => string.Join(", ", Application.OpenForms.Cast<Form>()
+                    .Where(f => f.Visible).Select(f => f.GetType().Name + " '" + f.Text + "'"))));
+            }
         }
 
+        /// <summary>
+        /// Does what closes a dialog until it is gone: under Mono a dialog that is still being shown
+        /// ignores the first close.
+        /// </summary>
+        public static void Close(Control ui, Form dialog, Action close)
+        {
+            Wait.For(() => Ui.Run(ui, () =>
+            {
+                if (dialog.Visible)
+                    close();
+                return !dialog.Visible;
+            }));
+        }
+
+        /// <summary>Waits for a shown form whose type has that name, opened on the UI thread of ui.</summary>
         public static Form Find(Control ui, string typeName)
         {
             Form form = null;
@@ -238,12 +269,9 @@ namespace LanTalk.Tests
         public static string Answer(Control ui, string button)
         {
             Form box = Find(ui, "MessageBoxForm");
-            return Ui.Run(ui, () =>
-            {
-                string text = Ui.Get<string>(box, "msgbox_text");
-                box.DialogResult = button == "OK" ? DialogResult.OK : DialogResult.Cancel;
-                return text;
-            });
+            string text = Ui.Run(ui, () => Ui.Get<string>(box, "msgbox_text"));
+            Close(ui, box, () => box.DialogResult = button == "OK" ? DialogResult.OK : DialogResult.Cancel);
+            return text;
         }
 
         public static System.Collections.Generic.IEnumerable<Control> All(Control parent)

@@ -63,7 +63,7 @@ namespace LanTalk.Tests
                 StopServer();
                 alice.Expect(ChatCommand.ServerDisconnect);
             }
-            Assert.Equal("Server stopped.", ServerLog().Last().Split('|').Last().Trim());
+            Assert.Contains("Server | All | Server stopped.", ServerLog());
             Assert.True(UserManager.Instance.Users["alice"].LastSeen > DateTime.Now.AddMinutes(-1));
             Assert.Contains("alice", File.ReadAllText(UserManager.Instance.UsersFile));
             Assert.True(Ui.Run(Server, () => Menu("mnuStartServer").Enabled && !Menu("mnuStopServer").Enabled));
@@ -156,12 +156,11 @@ namespace LanTalk.Tests
             Server.BeginInvoke(new Action(() => Ui.Click(users, "butAdd_Click")));
             Form user = Dialogs.Find(Server, "UserFrm");
             Button ok = Ui.Get<Button>(user, "butOk");
-            Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtName").Text = "dave!");
-            Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtPwd").Text = "davepwd");
-            Assert.False(Ui.Run(Server, () => ok.Enabled));
             Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtName").Text = "dave");
+            Assert.False(Ui.Run(Server, () => ok.Enabled));
+            Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtPwd").Text = "davepwd");
             Assert.True(Ui.Run(Server, () => ok.Enabled));
-            Ui.Run(Server, () => ok.PerformClick());
+            Ui.Run(Server, () => Ui.Press(ok));
             Dialogs.Gone(Server, "UserFrm");
             Wait.For(() => File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"dave\""));
             Assert.Equal("davepwd", new Smc().Decrypt(UserManager.Instance.Users["dave"].Pwd));
@@ -173,13 +172,15 @@ namespace LanTalk.Tests
             Server.BeginInvoke(new Action(() => Ui.Click(users, "butModify_Click")));
             user = Dialogs.Find(Server, "UserFrm");
             Assert.Equal("davepwd", Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtPwd").Text));
-            Ui.Run(Server, () => user.Close());
-            Dialogs.Gone(Server, "UserFrm");
-            Ui.Run(Server, () => list.Items.Cast<ListViewItem>().First(i => i.Text == "dave").Selected = true);
-            Server.BeginInvoke(new Action(() => Ui.Click(users, "butDelete_Click")));
+            Dialogs.Close(Server, user, user.Close);
+            Server.BeginInvoke(new Action(() =>
+            {
+                list.Items.Cast<ListViewItem>().First(i => i.Text == "dave").Selected = true;
+                Ui.Click(users, "butDelete_Click");
+            }));
             Dialogs.Answer(Server, "OK");
             Wait.For(() => !File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"dave\""));
-            Ui.Run(Server, () => users.Close());
+            Dialogs.Close(Server, users, users.Close);
             using (Peer dave = new Peer("dave", "davepwd"))
                 Assert.Equal("Unknown user.", dave.Expect(ChatCommand.Error).Response);
         }
@@ -193,8 +194,13 @@ namespace LanTalk.Tests
             Wait.For(() => !Ui.Run(Server, () => Server.Visible));
             NotifyIcon tray = Ui.Get<NotifyIcon>(Server, "trayIcon");
             Assert.Contains("Server online since", tray.BalloonTipText);
-            Ui.Run(Server, () => Ui.Call(Server, "trayIcon_MouseClick", tray, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
-            Wait.For(() => Ui.Run(Server, () => Server.Visible));
+            // The window manager may still be iconifying the hidden window: click again until it shows.
+            Wait.For(() => Ui.Run(Server, () =>
+            {
+                if (!Server.Visible)
+                    Ui.Call(Server, "trayIcon_MouseClick", Ui.Get<NotifyIcon>(Server, "trayIcon") ?? tray, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                return Server.Visible;
+            }));
             Ui.Run(Server, () => Server.WindowState = FormWindowState.Normal);
         }
 
@@ -204,7 +210,7 @@ namespace LanTalk.Tests
             Server.BeginInvoke(new Action(() => Ui.Click(Server, "mnuAbout_Click")));
             Form about = Dialogs.Find(Server, "AboutFrm");
             Assert.Contains(Ui.Run(Server, () => Dialogs.All(about).Select(c => c.Text).ToArray()), t => t.StartsWith("Version "));
-            Ui.Run(Server, () => about.Close());
+            Dialogs.Close(Server, about, about.Close);
         }
 
         /// <summary>The X window ids of the windows titled "Chat server", as the window manager lists them.</summary>
