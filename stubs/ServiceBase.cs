@@ -1,6 +1,6 @@
 // Stand-in for the outside ServiceProcess library, the Windows service host: no service control
-// manager exists on this machine, so RunService runs the service in the console. "-install" and
-// "-uninstall" call Install / Uninstall and return; otherwise Initialize, Start, run until Ctrl+C
+// manager exists on this machine, so RunService runs the service in the console: Initialize, then
+// "-install" and "-uninstall" call Install / Uninstall and return; otherwise Start, run until Ctrl+C
 // (SIGINT) or SIGTERM, then Stop.
 using System;
 using System.Linq;
@@ -14,6 +14,8 @@ namespace ServiceProcess
         public static void RunService(string[] args, Type type)
         {
             ServiceBase service = (ServiceBase)Activator.CreateInstance(type);
+            if (!service.Initialize(args))
+                return;
             if (args.Contains("-install"))
             {
                 service.Install();
@@ -24,8 +26,6 @@ namespace ServiceProcess
                 service.Uninstall();
                 return;
             }
-            if (!service.Initialize(args))
-                return;
             UnixSignal[] stopSignals = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             service.Start();
             UnixSignal.WaitAny(stopSignals);

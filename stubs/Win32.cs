@@ -3,6 +3,7 @@
 // gives the icon of the program's main form.
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Netis.Core.Win32
@@ -18,9 +19,18 @@ namespace Netis.Core.Win32
             switch (nCmdShow)
             {
                 case 0:
-                    // A hidden window that is still minimized comes back minimized under Mono.
+                    // A window hidden while minimized comes back minimized under Mono, and its
+                    // Resize handler would hide it again. It is restored first, and hidden once the
+                    // window manager has mapped it, or the manager would map it again after.
                     if (form.WindowState == FormWindowState.Minimized)
+                    {
                         form.WindowState = FormWindowState.Normal;
+                        for (int i = 0; i < 100 && form.WindowState == FormWindowState.Minimized; i++)
+                        {
+                            Application.DoEvents();
+                            Thread.Sleep(10);
+                        }
+                    }
                     form.Hide();
                     break;
                 case 2:

@@ -135,7 +135,7 @@ namespace LanTalk.ServerGui {
         #region Server's event handlers
         /// <summary>
         /// Start is disabled first so a second click cannot attach the handlers twice; if
-        /// Start(false) fails, Stop is called and the Stopped handler re-enables the menu.
+        /// Start(false) fails, StopServer detaches them and the Stopped handler re-enables the menu.
         /// </summary>
         private void StartServer() {
             this.mnuStartServer.Enabled = false;
@@ -155,7 +155,7 @@ namespace LanTalk.ServerGui {
             // accounts; StopServer saves them before stopping.
             UserManager.Instance.Load();
             if(!server.Start(false)) {
-                server.Stop();
+                StopServer();
             }
         }
 
@@ -360,9 +360,9 @@ namespace LanTalk.ServerGui {
 
         #region tray icon handlers
         private void MainFrm_Resize(object sender, EventArgs e) {
-            // Unlike the constructor, this read defaults to true, so a missing setting does
-            // minimize to the tray here.
-            bool minToTray = ServerApp.Settings.GetSetting<bool>(ApplicationSettings.MinToTray.GetValue(), true, AppSettings.Default.GetValue());
+            // Like the constructor, this read defaults to false, so a missing setting does not
+            // minimize to the tray.
+            bool minToTray = ServerApp.Settings.GetSetting<bool>(ApplicationSettings.MinToTray.GetValue(), false, AppSettings.Default.GetValue());
             if (!minToTray) {
                 return;
             }
@@ -447,6 +447,8 @@ namespace LanTalk.ServerGui {
 
         private void HideTrayIcon() {
             if(trayIcon != null) {
+                // Mono still raises MouseMove on a disposed icon, which would build a new one.
+                trayIcon.MouseMove -= new MouseEventHandler(trayIcon_MouseMove);
                 trayIcon.Dispose();
                 trayIcon = null;
             }

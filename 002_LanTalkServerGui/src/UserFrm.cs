@@ -17,6 +17,7 @@ namespace LanTalk.ServerGui
 	{
         private LanTalk.Core.UserManager userManager = null;
         private LanTalk.Core.UserData userData = null;
+        private String name = null;
         private Smc smc = null;
 
         private System.ComponentModel.IContainer components = null;
@@ -47,6 +48,7 @@ namespace LanTalk.ServerGui
 
             // Get the user data for the passed name.
             userData = userManager.Users[name];
+            this.name = name;
 
             txtName.Text = name;
             // The stored password is decrypted for display.
@@ -102,6 +104,11 @@ namespace LanTalk.ServerGui
 
             userData.Pwd = smc.Encrypt(txtPwd.Text);
             userManager.Users[txtName.Text] = userData;
+            // A renamed user is kept under the new name only.
+            if (name != null && name != txtName.Text)
+            {
+                userManager.Remove(name);
+            }
 
 			// butOk's DialogResult is OK, so ShowDialog returns OK after this.
 			Close();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -224,6 +225,49 @@ namespace LanTalk.Tests
             where T : Xunit.Abstractions.ITestCase
         {
             return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+        }
+    }
+
+    /// <summary>What the X server shows, and what the window manager and the tray do, through the X tools.</summary>
+    public static class X
+    {
+        public static string Run(string tool, string args)
+        {
+            Process process = Process.Start(new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
+
+        /// <summary>Whether the window is mapped, and all the windows it is in.</summary>
+        public static bool Viewable(IntPtr window)
+        {
+            return Run("xwininfo", "-id " + window).Contains("IsViewable");
+        }
+
+        /// <summary>
+        /// The outer X window of a control, that the window manager frames, or the tray holds:
+        /// Mono drops a tray icon's inner window.
+        /// </summary>
+        public static IntPtr Outer(Control control)
+        {
+            Type hwnd = typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd");
+            object window = hwnd.GetMethod("ObjectFromHandle").Invoke(null, new object[] { Ui.Run(control, () => control.Handle) });
+            return (IntPtr)hwnd.GetProperty("WholeWindow").GetValue(window);
+        }
+
+        /// <summary>Iconifies the form's window as its minimize button does.</summary>
+        public static void Minimize(Form form)
+        {
+            Run("xdotool", "windowminimize " + Outer(form));
+        }
+
+        /// <summary>Clicks the tray icon once with the left button, once the tray shows it.</summary>
+        public static void Click(NotifyIcon icon)
+        {
+            IntPtr window = Outer((Control)typeof(NotifyIcon).GetField("window", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(icon));
+            Wait.For(() => Viewable(window));
+            Run("xdotool", "mousemove --window " + window + " 4 4 click 1");
         }
     }
 

@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using LanTalk.Core;
 using LanTalk.Server;
 using Netis.Core.Crypto;
@@ -80,6 +82,7 @@ namespace LanTalk.Tests
             TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
             taken.Start();
             SettingService.Instance.SetSetting(ChatServer.PortSetting, ((IPEndPoint)taken.LocalEndpoint).Port, "Default");
+            int before = ServerLog().Length;
             try
             {
                 Server.BeginInvoke(new Action(() => Ui.Click(Server, "mnuStartServer_Click")));
@@ -93,6 +96,8 @@ namespace LanTalk.Tests
                 SettingService.Instance.SetSetting(ChatServer.PortSetting, 0, "Default");
                 StartServer();
             }
+            // The next start is logged once, as are the events after it.
+            Assert.Single(ServerLog().Skip(before), l => l.Contains("Server started on"));
         }
 
         [Fact]
@@ -172,36 +177,48 @@ namespace LanTalk.Tests
             Server.BeginInvoke(new Action(() => Ui.Click(users, "butModify_Click")));
             user = Dialogs.Find(Server, "UserFrm");
             Assert.Equal("davepwd", Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtPwd").Text));
-            Dialogs.Close(Server, user, user.Close);
+            Ui.Run(Server, () => Ui.Get<TextBox>(user, "txtName").Text = "davex");
+            Ui.Run(Server, () => Ui.Press(Ui.Get<Button>(user, "butOk")));
+            Dialogs.Gone(Server, "UserFrm");
+            Wait.For(() => File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"davex\""));
+            Assert.DoesNotContain("\"dave\"", File.ReadAllText(UserManager.Instance.UsersFile));
             Server.BeginInvoke(new Action(() =>
             {
-                list.Items.Cast<ListViewItem>().First(i => i.Text == "dave").Selected = true;
+                list.Items.Cast<ListViewItem>().First(i => i.Text == "davex").Selected = true;
                 Ui.Click(users, "butDelete_Click");
             }));
             Dialogs.Answer(Server, "OK");
-            Wait.For(() => !File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"dave\""));
+            Wait.For(() => !File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"davex\""));
             Dialogs.Close(Server, users, users.Close);
-            using (Peer dave = new Peer("dave", "davepwd"))
+            using (Peer dave = new Peer("davex", "davepwd"))
                 Assert.Equal("Unknown user.", dave.Expect(ChatCommand.Error).Response);
         }
 
         [Fact]
-        public void S07_MinimizeToTrayHidesBehindTheTrayIcon()
+        public void S07_MinimizeToTrayOnlyWithTheOption()
         {
+            IntPtr window = X.Outer(Server);
+            Func<NotifyIcon> tray = () => Ui.Get<NotifyIcon>(Server, "trayIcon");
+            // No setting yet: minimizing goes to the taskbar only.
+            X.Minimize(Server);
+            Wait.For(() => Ui.Run(Server, () => Server.WindowState) == FormWindowState.Minimized);
+            Thread.Sleep(1000);
+            Assert.True(Ui.Run(Server, () => Server.Visible && tray() == null));
+            X.Run("wmctrl", "-ia " + window);
+            Wait.For(() => X.Viewable(window));
+
             Ui.Run(Server, () => Menu("mnuMinToTray").PerformClick());
-            Assert.True(SettingService.Instance.GetSetting("MinimizeToTray", false, "Default"));
-            Ui.Run(Server, () => Server.WindowState = FormWindowState.Minimized);
-            Wait.For(() => !Ui.Run(Server, () => Server.Visible));
-            NotifyIcon tray = Ui.Get<NotifyIcon>(Server, "trayIcon");
-            Assert.Contains("Server online since", tray.BalloonTipText);
-            // The window manager may still be iconifying the hidden window: click again until it shows.
-            Wait.For(() => Ui.Run(Server, () =>
-            {
-                if (!Server.Visible)
-                    Ui.Call(Server, "trayIcon_MouseClick", Ui.Get<NotifyIcon>(Server, "trayIcon") ?? tray, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
-                return Server.Visible;
-            }));
-            Ui.Run(Server, () => Server.WindowState = FormWindowState.Normal);
+            Assert.Contains(XDocument.Load(SettingService.Instance.SettingsFile).Root.Elements("Section").Where(e => (string)e.Attribute("name") == "Default")
+                .Elements("Setting"), e => (string)e.Attribute("key") == "MinimizeToTray" && (string)e.Attribute("value") == "True");
+            X.Minimize(Server);
+            Wait.For(() => Ui.Run(Server, () => !Server.Visible && tray() != null));
+            Thread.Sleep(1000);
+            Assert.False(X.Viewable(window));
+            Assert.Contains("Server online since", tray().BalloonTipText);
+            X.Click(tray());
+            Wait.For(() => Ui.Run(Server, () => Server.Visible) && X.Viewable(window));
+            Thread.Sleep(1000);
+            Assert.True(Ui.Run(Server, () => Server.Visible && tray() == null) && X.Viewable(window));
         }
 
         [Fact]
@@ -216,8 +233,7 @@ namespace LanTalk.Tests
         /// <summary>The X window ids of the windows titled "Chat server", as the window manager lists them.</summary>
         private static string[] ServerWindows()
         {
-            Process list = Process.Start(new ProcessStartInfo("wmctrl", "-l") { UseShellExecute = false, RedirectStandardOutput = true });
-            return list.StandardOutput.ReadToEnd().Split('\n').Where(l => l.EndsWith(" Chat server")).Select(l => l.Split(' ')[0]).ToArray();
+            return X.Run("wmctrl", "-l").Split('\n').Where(l => l.EndsWith(" Chat server")).Select(l => l.Split(' ')[0]).ToArray();
         }
 
         [Fact]

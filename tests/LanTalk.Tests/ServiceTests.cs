@@ -34,7 +34,7 @@ namespace LanTalk.Tests
 
         private Process Run(string args)
         {
-            return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "LanTalk.Service.exe") + "\" " + args) { UseShellExecute = false, WorkingDirectory = dir });
+            return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "LanTalk.Service.exe") + "\" " + args) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
         }
 
         [Fact]
