@@ -134,15 +134,9 @@ namespace LanTalk.Client
 
             protected override void OnRefreshChanges()
             {
-                Invalidate();
-            }
-
-            protected override void OnMouseDown(MouseEventArgs e)
-            {
-                // The library's focus tracking uses Windows hooks; suspending the panel's layout
-                // around the click makes the active document follow the clicked tab under Mono.
+                // The library's focus tracking uses Windows hooks; suspending and resuming it makes
+                // the active document follow the tab shown, clicked or shown by code, under Mono.
                 DockPane.DockPanel.SuspendLayout(true);
-                base.OnMouseDown(e);
                 DockPane.DockPanel.ResumeLayout(true, true);
                 Invalidate();
             }

@@ -41,7 +41,8 @@ namespace LanTalk.Client
             // 
             this.Controls.Add(this.rtbMessages);
             this.Name = "MessagePage";
-            this.Size = new System.Drawing.Size(412, 470);
+            // No size of its own: the page gets its size from the panel it fills, and Mono lays
+            // out the box and wraps its text only when that size changes.
             this.ResumeLayout(false);
         }
 

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using LanTalk.Client;
@@ -229,24 +230,29 @@ namespace LanTalk.Tests
                         Ui.Click(Main, "lvwClients_DoubleClick");
                     });
                     MessageDockContent tab = Tab("alice");
-                    ClickTab(PublicTab);
-                    Assert.Same(PublicTab, Ui.Run(Main, () => Ui.Get<DockPanel>(Main, "dockMain").ActiveDocument));
-                    ClickTab(tab);
-                    Assert.Same(tab, Ui.Run(Main, () => Ui.Get<DockPanel>(Main, "dockMain").ActiveDocument));
-
                     Send("just for alice");
                     ResponsePacket p = alice.Expect(ChatCommand.PrivateMessage);
                     Assert.Equal("bob", p.From);
                     Assert.Equal("just for alice", p.Response);
+                    Assert.DoesNotContain(carol.Received, c => c.Metadata.Response == "just for alice");
                     Wait.For(() => Shown(tab).Contains("bob -> alice: just for alice"));
                     alice.Send(ChatCommand.PrivateMessage, "alice", "bob", "back to bob");
                     Wait.For(() => Shown(tab).Contains("alice -> bob: back to bob"));
                     Assert.DoesNotContain("just for alice", Shown(PublicTab));
+
+                    // A tab that a message opens shows, and the reply typed next goes to its peer.
+                    carol.Send(ChatCommand.PrivateMessage, "carol", "bob", "hi from carol");
+                    Wait.For(() => Tab("carol") != null && Shown(Tab("carol")).Contains("hi from carol"));
+                    Send("reply to carol");
+                    carol.Expect(ChatCommand.PrivateMessage, "reply to carol");
+                    ClickTab(PublicTab);
+                    Send("to everyone");
+                    alice.Expect(ChatCommand.Message, "to everyone");
                 }
                 Wait.For(() => !Users().Contains("alice"));
+                ClickTab(Tab("alice"));
                 Send("still there?");
                 Wait.For(() => Shown(PublicTab).Contains("alice is not online."));
-                Assert.DoesNotContain(carol.Received, c => c.Command == ChatCommand.PrivateMessage);
             }
         }
 
@@ -285,7 +291,6 @@ namespace LanTalk.Tests
         public void C10_ExportSavesTheConversationToThePickedFile()
         {
             LogIn();
-            ClickTab(PublicTab);
             Send("to export");
             Wait.For(() => Shown(PublicTab).Contains("to export"));
             string file = Path.Combine(Programs.Dir, "export.txt");
@@ -344,6 +349,7 @@ namespace LanTalk.Tests
             Ui.Run(Main, () => users.Items.Cast<ListViewItem>().First(i => i.Text == "zoe").Selected = true);
             Panel messages = Ui.Get<Panel>(frm, "pnlMessages");
             Wait.For(() => Ui.Run(Main, () => Dialogs.All(messages).Any(c => c.Text.Contains("zoe -> bob: seen in history"))));
+            Assert.Equal(Ui.Run(Main, () => messages.ClientSize), Ui.Run(Main, () => Dialogs.All(messages).OfType<RichTextBox>().Single().Size));
             Dialogs.Close(Main, frm, () => Ui.Call(frm, "ProcessCmdKey", new Message(), Keys.Escape));
         }
 
@@ -392,6 +398,42 @@ namespace LanTalk.Tests
                     alice.Expect(ChatCommand.UserConnected, "carol");
                     client.Kill();
                 }
+            }
+        }
+
+        [Fact]
+        public void C16_MinimizeGoesToTheTrayAndAClickRestores()
+        {
+            LogIn();
+            IntPtr window = X.Outer(Main);
+            X.Minimize(Main);
+            Wait.For(() => Ui.Run(Main, () => !Main.Visible && Ui.Get<NotifyIcon>(Main, "trayIcon") != null));
+            Thread.Sleep(1000);
+            Assert.False(X.Viewable(window));
+            X.Click(Ui.Get<NotifyIcon>(Main, "trayIcon"));
+            Wait.For(() => Ui.Run(Main, () => Main.Visible) && X.Viewable(window));
+            Assert.Null(Ui.Get<NotifyIcon>(Main, "trayIcon"));
+        }
+
+        [Fact]
+        public void C17_MinimizeAfterConnectingGoesToTheTray()
+        {
+            LogOut();
+            IntPtr window = X.Outer(Main);
+            SettingService.Instance.SetSetting("MinimizeOnConnect", true, "Main");
+            try
+            {
+                LogIn();
+                Wait.For(() => Ui.Run(Main, () => !Main.Visible && Ui.Get<NotifyIcon>(Main, "trayIcon") != null));
+                Thread.Sleep(1000);
+                Assert.False(X.Viewable(window));
+                NotifyIcon tray = Ui.Get<NotifyIcon>(Main, "trayIcon");
+                Ui.Run(Main, () => tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Show LanTalk").PerformClick());
+                Wait.For(() => Ui.Run(Main, () => Main.Visible) && X.Viewable(window));
+            }
+            finally
+            {
+                SettingService.Instance.SetSetting("MinimizeOnConnect", false, "Main");
             }
         }
 
