@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using LanTalk.Client;
@@ -405,13 +404,9 @@ namespace LanTalk.Tests
         public void C16_MinimizeGoesToTheTrayAndAClickRestores()
         {
             LogIn();
-            IntPtr window = X.Outer(Main);
             X.Minimize(Main);
-            Wait.For(() => Ui.Run(Main, () => !Main.Visible && Ui.Get<NotifyIcon>(Main, "trayIcon") != null));
-            Thread.Sleep(1000);
-            Assert.False(X.Viewable(window));
-            X.Click(Ui.Get<NotifyIcon>(Main, "trayIcon"));
-            Wait.For(() => Ui.Run(Main, () => Main.Visible) && X.Viewable(window));
+            X.Click(X.InTray(Main));
+            X.Back(Main);
             Assert.Null(Ui.Get<NotifyIcon>(Main, "trayIcon"));
         }
 
@@ -419,17 +414,13 @@ namespace LanTalk.Tests
         public void C17_MinimizeAfterConnectingGoesToTheTray()
         {
             LogOut();
-            IntPtr window = X.Outer(Main);
             SettingService.Instance.SetSetting("MinimizeOnConnect", true, "Main");
             try
             {
                 LogIn();
-                Wait.For(() => Ui.Run(Main, () => !Main.Visible && Ui.Get<NotifyIcon>(Main, "trayIcon") != null));
-                Thread.Sleep(1000);
-                Assert.False(X.Viewable(window));
-                NotifyIcon tray = Ui.Get<NotifyIcon>(Main, "trayIcon");
+                NotifyIcon tray = X.InTray(Main);
                 Ui.Run(Main, () => tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Show LanTalk").PerformClick());
-                Wait.For(() => Ui.Run(Main, () => Main.Visible) && X.Viewable(window));
+                X.Back(Main);
             }
             finally
             {

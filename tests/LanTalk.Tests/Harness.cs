@@ -262,6 +262,24 @@ namespace LanTalk.Tests
             Run("xdotool", "windowminimize " + Outer(form));
         }
 
+        /// <summary>
+        /// Waits until the form has gone behind its tray icon, and asserts that its window stays off
+        /// the screen.
+        /// </summary>
+        public static NotifyIcon InTray(Form form)
+        {
+            Wait.For(() => Ui.Run(form, () => !form.Visible && Ui.Get<NotifyIcon>(form, "trayIcon") != null));
+            Thread.Sleep(1000);
+            Assert.False(Viewable(Outer(form)));
+            return Ui.Get<NotifyIcon>(form, "trayIcon");
+        }
+
+        /// <summary>Waits until the form is shown again and its window is on the screen.</summary>
+        public static void Back(Form form)
+        {
+            Wait.For(() => Ui.Run(form, () => form.Visible) && Viewable(Outer(form)));
+        }
+
         /// <summary>Clicks the tray icon once with the left button, once the tray shows it.</summary>
         public static void Click(NotifyIcon icon)
         {

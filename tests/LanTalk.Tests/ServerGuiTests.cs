@@ -211,12 +211,10 @@ namespace LanTalk.Tests
             Assert.Contains(XDocument.Load(SettingService.Instance.SettingsFile).Root.Elements("Section").Where(e => (string)e.Attribute("name") == "Default")
                 .Elements("Setting"), e => (string)e.Attribute("key") == "MinimizeToTray" && (string)e.Attribute("value") == "True");
             X.Minimize(Server);
-            Wait.For(() => Ui.Run(Server, () => !Server.Visible && tray() != null));
-            Thread.Sleep(1000);
-            Assert.False(X.Viewable(window));
-            Assert.Contains("Server online since", tray().BalloonTipText);
-            X.Click(tray());
-            Wait.For(() => Ui.Run(Server, () => Server.Visible) && X.Viewable(window));
+            NotifyIcon icon = X.InTray(Server);
+            Assert.Contains("Server online since", icon.BalloonTipText);
+            X.Click(icon);
+            X.Back(Server);
             Thread.Sleep(1000);
             Assert.True(Ui.Run(Server, () => Server.Visible && tray() == null) && X.Viewable(window));
         }
