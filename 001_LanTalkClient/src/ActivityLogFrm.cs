@@ -72,6 +72,8 @@ namespace LanTalk.Client
             //Messages in chat log
             MessagePage messages = new MessagePage(peerName, calData.SelectionStart);
             base.SuspendDrawing();
+            if (pnlMessages.Controls.Count > 0)
+                pnlMessages.Controls[0].Dispose();
             pnlMessages.Controls.Clear();
             pnlMessages.Controls.Add(messages);
             messages.Dock = DockStyle.Fill;
@@ -95,7 +97,7 @@ namespace LanTalk.Client
                 ListViewItem[] items = new ListViewItem[names.Length];
 
                 //Regular expression that parse end username from log file name
-                Regex regEx = new Regex(@"^([\S\s]*" + Regex.Escape(Path.DirectorySeparatorChar.ToString()) + @")([\w\s]*).(\d{2,2}-\d{2,2}-\d{4,4}).(xml)$");
+                Regex regEx = new Regex(@"^([\S\s]*" + Regex.Escape(Path.DirectorySeparatorChar.ToString()) + @")(.*).(\d{2,2}-\d{2,2}-\d{4,4}).(xml)$");
 
                 for (int i = 0; i < names.Length; i++)
                 {

@@ -309,6 +309,7 @@ namespace LanTalk.Client
 		{
 			ActivityLogFrm frm = new ActivityLogFrm ();
 			frm.ShowDialog ();
+			frm.Dispose ();
 		}
 		
 		private void OnFileExport_Click (object sender, EventArgs e)
@@ -332,7 +333,7 @@ namespace LanTalk.Client
 				client.Disconnect ();
 			}
 			
-			// The public tab is saved here and by the timer only; ContentRemoved skips it.
+			// The public tab is saved here, on disconnect and by the timer; ContentRemoved skips it.
 			if (dockPublic != null) {
 				dockPublic.SaveToArchive ();
 			}
@@ -456,6 +457,7 @@ namespace LanTalk.Client
 			} else {
 				if (dockPublic != null) {
 					dockPublic.LogMessage ("Disconnected from server.");
+					dockPublic.SaveToArchive ();
 					dockPublic.Hide ();
 					dockPublic.Dispose ();
 					dockPublic = null;
@@ -477,7 +479,8 @@ namespace LanTalk.Client
 			// Update system tray icon.
 			if (trayIcon != null) {
 				// Keeps an existing tray icon in step with the connection: green when connected,
-				// red when not. Both icons are embedded resources.
+				// red when not. Both icons are embedded resources; the replaced one is disposed.
+				Icon oldIcon = trayIcon.Icon;
 				if (client.IsConnected) {
 					trayIcon.Icon = new Icon (Assembly.GetExecutingAssembly ().
 											GetManifestResourceStream ("LanTalk.Client.Icons.talk_green.ico"));
@@ -485,6 +488,7 @@ namespace LanTalk.Client
 					trayIcon.Icon = new Icon (Assembly.GetExecutingAssembly ().
 											GetManifestResourceStream ("LanTalk.Client.Icons.talk_red.ico"));
 				}
+				oldIcon.Dispose ();
 			}
 		}
 		
@@ -760,6 +764,9 @@ namespace LanTalk.Client
 				}
 				if (icon != null) {
 					ShowTrayIcon (icon);
+					if (trayIcon.Icon != icon) {
+						icon.Dispose ();
+					}
 					User32.ShowWindow (Handle, 0);
 				}
 			} else {
@@ -866,7 +873,7 @@ namespace LanTalk.Client
 			MessageDockContent dockContent = e.Content as MessageDockContent;
 			if (dockContent == null) { return; }
 			
-			// The public tab is not archived on removal; Quit and the autosave timer save it.
+			// The public tab is not archived on removal; Quit, disconnect and the autosave timer save it.
 			if (dockContent.Name == idPublicMessages) { return; }
 			
 			// A private tab is archived as it closes, so nothing since the last autosave is lost.

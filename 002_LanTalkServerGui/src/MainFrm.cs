@@ -98,9 +98,9 @@ namespace LanTalk.ServerGui {
         }
 
         /// <summary>
-        /// Closing the form and choosing Exit both end here; the server is stopped before
-        /// Application.Exit so its listeners do not outlive the window. Application.Exit raises
-        /// FormClosing again under Mono, which must not exit a second time.
+        /// Closing the form and choosing Exit both end here; as in StopServer, the users are saved and
+        /// the server is stopped before Application.Exit so its listeners do not outlive the window.
+        /// Application.Exit raises FormClosing again under Mono, which must not exit a second time.
         /// </summary>
         private void HandleAppExit() {
             if(exiting) {
@@ -108,6 +108,7 @@ namespace LanTalk.ServerGui {
             }
             exiting = true;
             if(server != null) {
+                UserManager.Instance.Save();
                 server.Stop();
             }
             Application.Exit();
@@ -356,6 +357,7 @@ namespace LanTalk.ServerGui {
         private void mnuUsers_Click(object sender, EventArgs e) {
             UsersFrm usersFrm = new UsersFrm();
             usersFrm.ShowDialog();
+            usersFrm.Dispose();
         }
 
         #region tray icon handlers
@@ -363,7 +365,7 @@ namespace LanTalk.ServerGui {
             // Like the constructor, this read defaults to false, so a missing setting does not
             // minimize to the tray.
             bool minToTray = ServerApp.Settings.GetSetting<bool>(ApplicationSettings.MinToTray.GetValue(), false, AppSettings.Default.GetValue());
-            if (!minToTray) {
+            if (!minToTray && this.WindowState == FormWindowState.Minimized) {
                 return;
             }
             if(this.WindowState == FormWindowState.Minimized) {

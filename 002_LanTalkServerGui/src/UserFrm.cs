@@ -6,6 +6,7 @@ using System.Windows.Forms;
 
 using Netis.Core.Crypto;
 using Netis.Core.Forms;
+using Netis.Core.Helpers;
 using Netis.Core.Validators;
 
 namespace LanTalk.ServerGui
@@ -92,6 +93,15 @@ namespace LanTalk.ServerGui
 
 		private void butOk_Click(object sender, EventArgs e)
 		{
+            // A name that another user already has is refused, so that user's record stays as it is.
+            if (name != txtName.Text && userManager.Users[txtName.Text] != null)
+            {
+                MessageBox.Show("User " + txtName.Text + " already exists!", CoreCommon.CommonDialogTitle,
+                                MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                DialogResult = DialogResult.None;
+                return;
+            }
+
             // A new account starts with no known address and the current time as both registration
             // and last-seen time.
             if (userData == null)

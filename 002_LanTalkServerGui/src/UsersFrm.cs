@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using LanTalk.Core;
+using LanTalk.Server;
 
 using Netis.Core.Forms;
 using Netis.Core.Helpers;
@@ -105,11 +106,15 @@ namespace LanTalk.ServerGui
             // Cleared first, since this reruns after every add, modify and delete.
             lvwUsers.Items.Clear();
 
-            // The user store is loaded once, on first fill; later calls reuse the in-memory list.
+            // The user store is loaded on first fill, unless the running server holds it with changes
+            // not yet saved; later calls reuse the in-memory list.
             if (userManager == null)
             {
                 userManager = UserManager.Instance;
-                userManager.Load();
+                if (ChatServer.Instance.Status != ServerStatus.Online)
+                {
+                    userManager.Load();
+                }
             }
 
             UserDictionary userList = userManager.Users;
@@ -162,6 +167,7 @@ namespace LanTalk.ServerGui
             // run.
             UserFrm frm = new UserFrm(userManager);
             frm.ShowDialog();
+            frm.Dispose();
             // Saved whatever the dialog result; only Ok writes to the user list.
             userManager.Save();
 
@@ -182,6 +188,7 @@ namespace LanTalk.ServerGui
 
             UserFrm frm = new UserFrm(userManager, name);
             frm.ShowDialog();
+            frm.Dispose();
             userManager.Save();
 
             PopulateLvwUsers();

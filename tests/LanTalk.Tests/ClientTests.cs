@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -268,10 +267,9 @@ namespace LanTalk.Tests
         public void C08_ServerStopDisconnectsTheClient()
         {
             LogIn();
-            MessageDockContent pub = PublicTab;
             StopServer();
             Wait.For(() => Ui.Run(Main, () => Main.Text) == "Chat client - not connected");
-            Assert.Contains("Server stopped.", Ui.Get<IList>(pub, "unsaved").Cast<object>().Select(l => l.ToString()).Last(l => l.Contains("Server")));
+            Assert.Contains("Server stopped.", File.ReadAllText(Main.SessionPath + "Public messages." + Today + ".xml"));
             Assert.True(Ui.Run(Main, () => Ui.Get<ToolStripMenuItem>(Main, "mnuFileLogin").Enabled));
             StartServer();
         }
@@ -280,7 +278,10 @@ namespace LanTalk.Tests
         public void C09_LogOutEnablesLogIn()
         {
             LogIn();
+            Send("before logging out");
+            Wait.For(() => Shown(PublicTab).Contains("before logging out"));
             LogOut();
+            Assert.Contains("before logging out", File.ReadAllText(Main.SessionPath + "Public messages." + Today + ".xml"));
             Assert.False(Main.Client.IsConnected);
             Assert.True(Ui.Run(Main, () => Ui.Get<ToolStripMenuItem>(Main, "mnuFileLogin").Enabled));
             Assert.False(Ui.Run(Main, () => Ui.Get<ToolStripMenuItem>(Main, "mnuFileLogout").Enabled));
@@ -339,12 +340,14 @@ namespace LanTalk.Tests
         {
             LogIn();
             Directory.CreateDirectory(Main.SessionPath);
-            File.WriteAllText(Main.SessionPath + "zoe." + Today + ".xml", "<Messages><Message time=\"" + DateTime.Now.ToString("s")
-                + "\" from=\"zoe\" to=\"bob\">seen in history</Message></Messages>");
+            foreach (string peer in new[] { "zoe", "jo-ann.b" })
+                File.WriteAllText(Main.SessionPath + peer + "." + Today + ".xml", "<Messages><Message time=\"" + DateTime.Now.ToString("s")
+                    + "\" from=\"" + peer + "\" to=\"bob\">seen in history</Message></Messages>");
             Main.BeginInvoke(new Action(() => Ui.Click(Main, "OnActivityLog_Click")));
             Form frm = Dialogs.Find(Main, "ActivityLogFrm");
             ListView users = Ui.Get<ListView>(frm, "lvwUsers");
             Wait.For(() => Ui.Run(Main, () => users.Items.Cast<ListViewItem>().Any(i => i.Text == "zoe")));
+            Assert.Contains("jo-ann.b", Ui.Run(Main, () => users.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray()));
             Ui.Run(Main, () => users.Items.Cast<ListViewItem>().First(i => i.Text == "zoe").Selected = true);
             Panel messages = Ui.Get<Panel>(frm, "pnlMessages");
             Wait.For(() => Ui.Run(Main, () => Dialogs.All(messages).Any(c => c.Text.Contains("zoe -> bob: seen in history"))));

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -154,6 +155,12 @@ namespace LanTalk.Tests
         [Fact]
         public void S06_ManageUsersAddsModifiesAndDeletes()
         {
+            using (Peer carol = new Peer("carol", "pwd"))
+            {
+                carol.Expect(ChatCommand.Authenticate);
+                carol.Send(ChatCommand.ChangePassword, "carol", "Server", "carolpwd");
+                Wait.For(() => ServerLog().Any(l => l.EndsWith("requested password change for carol.")));
+            }
             Server.BeginInvoke(new Action(() => Ui.Click(Server, "mnuUsers_Click")));
             Form users = Dialogs.Find(Server, "UsersFrm");
             Wait.For(() => Ui.Run(Server, () => Ui.Get<ListView>(users, "lvwUsers").Items.Count) > 0);
@@ -169,6 +176,7 @@ namespace LanTalk.Tests
             Dialogs.Gone(Server, "UserFrm");
             Wait.For(() => File.ReadAllText(UserManager.Instance.UsersFile).Contains("\"dave\""));
             Assert.Equal("davepwd", new Smc().Decrypt(UserManager.Instance.Users["dave"].Pwd));
+            Assert.Equal("carolpwd", new Smc().Decrypt(UserManager.Instance.Users["carol"].Pwd));
             using (Peer dave = new Peer("dave", "davepwd"))
                 dave.Expect(ChatCommand.Authenticate);
 
@@ -241,6 +249,8 @@ namespace LanTalk.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "Settings.xml"), "<Settings><Section name=\"Default\"><Setting key=\"AutoConnect\" value=\"True\" />"
                 + "<Setting key=\"ServerIp\" value=\"127.0.0.1\" /><Setting key=\"ServerPort\" value=\"0\" /></Section></Settings>");
+            File.WriteAllText(Path.Combine(dir, "Users.xml"), "<Users><User name=\"bob\" pwd=\"" + new Smc().Encrypt("secret") + "\" lastIp=\"10.0.0.9\""
+                + " lastSeen=\"2020-01-02T03:04:05\" registered=\"2020-01-01T00:00:00\" /></Users>");
             string[] before = ServerWindows();
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Server.GetType().Assembly.Location + "\"") { UseShellExecute = false, WorkingDirectory = dir };
             info.EnvironmentVariables["TMPDIR"] = dir;
@@ -248,12 +258,19 @@ namespace LanTalk.Tests
             {
                 string log = Path.Combine(dir, "LanTalk.log");
                 Wait.For(() => File.Exists(log) && File.ReadAllText(log).Contains("Server started on"), 20000);
+                using (Peer bob = new Peer("bob", "secret", int.Parse(Regex.Match(File.ReadAllText(log), @"Server started on 127\.0\.0\.1:(\d+)").Groups[1].Value)))
+                {
+                    bob.Expect(ChatCommand.Authenticate);
+                    bob.Send(ChatCommand.ChangePassword, "bob", "Server", "changed");
+                    Wait.For(() => File.ReadAllText(log).Contains("requested password change for bob."));
+                }
                 Wait.For(() => ServerWindows().Except(before).Any());
                 string window = ServerWindows().Except(before).Single();
                 Process.Start("wmctrl", "-ic " + window).WaitForExit();
                 Assert.True(server.WaitForExit(20000));
                 Assert.Contains("Server stopped.", File.ReadAllText(log));
             }
+            Assert.Equal("changed", new Smc().Decrypt((string)XDocument.Load(Path.Combine(dir, "Users.xml")).Root.Element("User").Attribute("pwd")));
         }
     }
 }
