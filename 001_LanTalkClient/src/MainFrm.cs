@@ -723,6 +723,7 @@ namespace LanTalk.Client
 		{
 			SettingsFrm frm = new SettingsFrm ();
 			frm.ShowDialog ();
+			frm.Dispose ();
 		}
 
 		#endregion

@@ -131,6 +131,7 @@ namespace LanTalk.ServerGui {
         private void mnuAbout_Click(object sender, EventArgs e) {
             Core.AboutFrm aboutFrm = new Core.AboutFrm();
             aboutFrm.ShowDialog();
+            aboutFrm.Dispose();
         }
         #endregion
         #region Server's event handlers
