@@ -98,8 +98,8 @@ namespace LanTalk.ServerGui {
         }
 
         /// <summary>
-        /// Closing the form and choosing Exit both end here; as in StopServer, the users are saved and
-        /// the server is stopped before Application.Exit so its listeners do not outlive the window.
+        /// Closing the form and choosing Exit both end here; StopServer saves the users and stops the
+        /// server before Application.Exit so its listeners do not outlive the window.
         /// Application.Exit raises FormClosing again under Mono, which must not exit a second time.
         /// </summary>
         private void HandleAppExit() {
@@ -108,8 +108,7 @@ namespace LanTalk.ServerGui {
             }
             exiting = true;
             if(server != null) {
-                UserManager.Instance.Save();
-                server.Stop();
+                StopServer();
             }
             Application.Exit();
         }
