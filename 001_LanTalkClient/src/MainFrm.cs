@@ -330,6 +330,9 @@ namespace LanTalk.Client
 			applicationExiting = true;
 			
 			if (client != null) {
+				// The public tab is saved below; the disconnect must not reach this form as it
+				// closes, where its handlers would run on the client's thread and write it again.
+				UnSubscribeClientFromEvents ();
 				client.Disconnect ();
 			}
 			
