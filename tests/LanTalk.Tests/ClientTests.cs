@@ -34,6 +34,12 @@ namespace LanTalk.Tests
             get { return CoreCommon.ToShortDate(DateTime.Now); }
         }
 
+        /// <summary>Today's archive of the public tab.</summary>
+        private static string PublicArchive
+        {
+            get { return Main.SessionPath + "Public messages." + Today + ".xml"; }
+        }
+
         private static LoginFrm OpenLogin()
         {
             return Ui.Run(Main, () =>
@@ -269,7 +275,7 @@ namespace LanTalk.Tests
             LogIn();
             StopServer();
             Wait.For(() => Ui.Run(Main, () => Main.Text) == "Chat client - not connected");
-            Assert.Contains("Server stopped.", File.ReadAllText(Main.SessionPath + "Public messages." + Today + ".xml"));
+            Assert.Contains("Server stopped.", File.ReadAllText(PublicArchive));
             Assert.True(Ui.Run(Main, () => Ui.Get<ToolStripMenuItem>(Main, "mnuFileLogin").Enabled));
             StartServer();
         }
@@ -281,7 +287,7 @@ namespace LanTalk.Tests
             Send("before logging out");
             Wait.For(() => Shown(PublicTab).Contains("before logging out"));
             LogOut();
-            Assert.Contains("before logging out", File.ReadAllText(Main.SessionPath + "Public messages." + Today + ".xml"));
+            Assert.Contains("before logging out", File.ReadAllText(PublicArchive));
             Assert.False(Main.Client.IsConnected);
             Assert.True(Ui.Run(Main, () => Ui.Get<ToolStripMenuItem>(Main, "mnuFileLogin").Enabled));
             Assert.False(Ui.Run(Main, () => Ui.Get<ToolStripMenuItem>(Main, "mnuFileLogout").Enabled));
@@ -332,7 +338,7 @@ namespace LanTalk.Tests
             Send("for the archive");
             Wait.For(() => Shown(PublicTab).Contains("for the archive"));
             Ui.Click(Main, "OnAutoSave");
-            Assert.Contains("for the archive", File.ReadAllText(Main.SessionPath + "Public messages." + Today + ".xml"));
+            Assert.Contains("for the archive", File.ReadAllText(PublicArchive));
         }
 
         [Fact]
@@ -441,7 +447,7 @@ namespace LanTalk.Tests
             Ui.Run(Server, () => Server.Dispose());
             Ui.Click(Main, "OnFileExit_Click");
             Wait.For(() => !Main.Client.IsConnected);
-            Assert.Contains("last words", File.ReadAllText(Main.SessionPath + "Public messages." + Today + ".xml"));
+            Assert.Contains("last words", File.ReadAllText(PublicArchive));
             Wait.For(() => Main.IsDisposed);
         }
     }

@@ -249,8 +249,7 @@ namespace LanTalk.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "Settings.xml"), "<Settings><Section name=\"Default\"><Setting key=\"AutoConnect\" value=\"True\" />"
                 + "<Setting key=\"ServerIp\" value=\"127.0.0.1\" /><Setting key=\"ServerPort\" value=\"0\" /></Section></Settings>");
-            File.WriteAllText(Path.Combine(dir, "Users.xml"), "<Users><User name=\"bob\" pwd=\"" + new Smc().Encrypt("secret") + "\" lastIp=\"10.0.0.9\""
-                + " lastSeen=\"2020-01-02T03:04:05\" registered=\"2020-01-01T00:00:00\" /></Users>");
+            ServiceTests.WriteUsers(dir);
             string[] before = ServerWindows();
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Server.GetType().Assembly.Location + "\"") { UseShellExecute = false, WorkingDirectory = dir };
             info.EnvironmentVariables["TMPDIR"] = dir;

@@ -23,6 +23,12 @@ namespace LanTalk.Tests
                 File.Copy(Path.Combine(bin, file), Path.Combine(dir, file));
             File.WriteAllText(Path.Combine(dir, "Settings.xml"), "<Settings><Section name=\"Default\"><Setting key=\"ServerIp\" value=\"127.0.0.1\" />"
                 + "<Setting key=\"ServerPort\" value=\"0\" /></Section></Settings>");
+            WriteUsers(dir);
+        }
+
+        /// <summary>A Users.xml with the one user bob, password "secret", last seen in 2020 from 10.0.0.9.</summary>
+        internal static void WriteUsers(string dir)
+        {
             File.WriteAllText(Path.Combine(dir, "Users.xml"), "<Users><User name=\"bob\" pwd=\"" + new Smc().Encrypt("secret") + "\" lastIp=\"10.0.0.9\""
                 + " lastSeen=\"2020-01-02T03:04:05\" registered=\"2020-01-01T00:00:00\" /></Users>");
         }
