@@ -31,11 +31,11 @@ namespace LanTalk.Client
                 ServiceManager.Instance.InitializeServices();
 
                 Settings = (SettingService)ServiceManager.Instance.GetService(typeof(SettingService));
-                bool useSingleInsance = Settings.GetSetting(ApplicationSettings.SingleInstance.GetValue<ApplicationSettings>(), false, AppSettings.ApplicationSettings.GetValue<AppSettings>());
+                bool useSingleInstance = Settings.GetSetting(ApplicationSettings.SingleInstance.GetValue<ApplicationSettings>(), false, AppSettings.ApplicationSettings.GetValue<AppSettings>());
 
                 MainFrm frm = MainFrm.Instance;
 
-                if (useSingleInsance)
+                if (useSingleInstance)
                 {
                     SingletonApplication.Run(frm);
                 }

@@ -606,10 +606,6 @@ namespace LanTalk.Client
 			dockPublic.LogMessage (DateTime.Now, StrEnum.GetValue (UserStrings.Server), client.User,
 						response.Response + " a intrat.");
 
-			bool minimizeTray = settings.GetSetting (
-				StrEnum.GetValue (ApplicationSettings.MinimizeToTray), true,
-				StrEnum.GetValue (AppSettings.Main));
-			
 			bool minimizeOnConnect = settings.GetSetting (
 				StrEnum.GetValue (ApplicationSettings.MinimizeOnConnect), false,
 				StrEnum.GetValue (AppSettings.Main));
@@ -795,7 +791,6 @@ namespace LanTalk.Client
 			if (trayMenu == null) {
 				// Create tray menu:
 				trayMenu = new ContextMenuStrip ();
-				ComponentResourceManager resources = new ComponentResourceManager(typeof(MainFrm));
 				ToolStripMenuItem mnuTrayRestore = new ToolStripMenuItem ("Show LanTalk", null, OnFileRestore_Click);
 				ToolStripMenuItem mnuTrayExit = new ToolStripMenuItem ("Quit", null, OnFileExit_Click);
 	

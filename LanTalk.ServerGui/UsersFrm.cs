@@ -119,12 +119,12 @@ namespace LanTalk.ServerGui
 
             UserDictionary userList = userManager.Users;
             // Modify and Delete are disabled while there are no users.
-            bool enabletButtons = (userList.Count > 0);
+            bool enableButtons = (userList.Count > 0);
 
-            butModify.Enabled = enabletButtons;
-            butDelete.Enabled = enabletButtons;
+            butModify.Enabled = enableButtons;
+            butDelete.Enabled = enableButtons;
 
-            if (!enabletButtons)
+            if (!enableButtons)
             {
                 return;
             }
